@@ -1,4 +1,3 @@
-using MerchantBackOffice;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -97,10 +96,10 @@ namespace elriDor
 
         }
 
-        public List<elriDor.Model.StandingOrder> getPendingStandingOrders()
+        public List<Model.StandingOrder> getPendingStandingOrders()
         {
-            elriDor.Model.StandingOrder SO = null;
-            List<elriDor.Model.StandingOrder> SOsList = null;
+            Model.StandingOrder SO = null;
+            List<Model.StandingOrder> SOsList = null;
             SqlCommand cmd = null;
             SqlConnection con = null;
             SqlDataReader dr = null;
@@ -112,7 +111,7 @@ namespace elriDor
 
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                SOsList = new List<elriDor.Model.StandingOrder>();
+                SOsList = new List<Model.StandingOrder>();
 
                 cmd.Connection = con;
 
@@ -141,7 +140,7 @@ namespace elriDor
                 {
                     while (dr.Read())
                     {
-                        SO = new elriDor.Model.StandingOrder();
+                        SO = new Model.StandingOrder();
                       
                         SO.MerchantID = dr["MerchantID"] == System.DBNull.Value ? 0 : Int32.Parse(dr["MerchantID"].ToString());
                         SO.ID = dr["ID"] == System.DBNull.Value ? 0 : Int32.Parse(dr["ID"].ToString());
@@ -189,10 +188,10 @@ namespace elriDor
 
         }
 
-        public List<elriDor.Model.SOPaymentRecord> getMerchantPaymentsHistory(String SOType)
+        public List<Model.SOPaymentRecord> getMerchantPaymentsHistory(String SOType)
         {
-            elriDor.Model.SOPaymentRecord SO = null;
-            List<elriDor.Model.SOPaymentRecord> SOsList = null;
+            Model.SOPaymentRecord SO = null;
+            List<Model.SOPaymentRecord> SOsList = null;
             SqlCommand cmd = null;
             SqlConnection con = null;
             SqlDataReader dr = null;
@@ -204,7 +203,7 @@ namespace elriDor
 
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                SOsList = new List<elriDor.Model.SOPaymentRecord>();
+                SOsList = new List<Model.SOPaymentRecord>();
 
                 cmd.Connection = con;
 
@@ -234,7 +233,7 @@ namespace elriDor
                 {
                     while (dr.Read())
                     {
-                        SO = new elriDor.Model.SOPaymentRecord();
+                        SO = new Model.SOPaymentRecord();
 
                         SO.MerchantID = dr["MerchantID"] == System.DBNull.Value ? 0 : Int32.Parse(dr["MerchantID"].ToString());
                         SO.SOID = dr["SOID"] == System.DBNull.Value ? 0 : Int32.Parse(dr["SOID"].ToString());
@@ -318,9 +317,9 @@ namespace elriDor
             return x;
         }
 
-        public elriDor.Model.SOExec_Config getSOConfig()
+        public Model.SOExec_Config getSOConfig()
         {
-            elriDor.Model.SOExec_Config m = null;
+            Model.SOExec_Config m = null;
             SqlCommand cmd = null;
             SqlConnection con = null;
             SqlDataReader dr = null;
@@ -331,7 +330,7 @@ namespace elriDor
 
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                m = new elriDor.Model.SOExec_Config();
+                m = new Model.SOExec_Config();
                 String q = "select top 1 * from SOExec_Config order by id desc";
                 cmd.Connection = con;
 
@@ -410,9 +409,9 @@ namespace elriDor
 
         }
 
-        public elriDor.Model.SysConfig getSysConfig()
+        public Model.SysConfig getSysConfig()
         {
-            elriDor.Model.SysConfig m = null;
+            Model.SysConfig m = null;
             SqlCommand cmd = null;
             SqlConnection con = null;
             SqlDataReader dr = null;
@@ -423,7 +422,7 @@ namespace elriDor
 
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                m = new elriDor.Model.SysConfig();
+                m = new Model.SysConfig();
                 String q = "select top 1 * from SysConfig order by id desc";
                 cmd.Connection = con;
 
@@ -481,9 +480,9 @@ namespace elriDor
 
         }
 
-        public  elriDor.Model.SMSConfig getSMSConfig()
+        public  Model.SMSConfig getSMSConfig()
         {
-            elriDor.Model.SMSConfig m = null;
+            Model.SMSConfig m = null;
             SqlCommand cmd = null;
             SqlConnection con = null;
             SqlDataReader dr = null;
@@ -494,7 +493,7 @@ namespace elriDor
 
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();
-                m = new elriDor.Model.SMSConfig();
+                m = new Model.SMSConfig();
                 String q = "select top 1 * from SMS_Config order by id desc";
                 cmd.Connection = con;
 
@@ -556,6 +555,183 @@ namespace elriDor
         bool doContinueProcess(String status)
         {
             return status.Trim().ToUpper().Equals("ON");
+        }
+
+        /// <summary>
+        /// Reads this service's status from SOExec_SrvDetails. Only "ON" lets the jobs work; a
+        /// service in maintenance, a missing row or an error stops them for this tick.
+        /// </summary>
+        public bool checkSrvMaintenanceAndProcess()
+        {
+            SqlCommand cmd = null;
+            SqlConnection con = null;
+            try
+            {
+                Log("checkSrvMaintenanceAndProcess", "START", "srvName : " + srvName, DateTime.Now);
+                con = new SqlConnection(conString);
+                cmd = new SqlCommand("select top 1 status from SOExec_SrvDetails where srv_name=@srvName", con);
+                cmd.Parameters.AddWithValue("@srvName", srvName);
+                con.Open();
+                object status = cmd.ExecuteScalar();
+                con.Close();
+                bool isON = status != null && status != DBNull.Value && doContinueProcess(status.ToString());
+                Log("checkSrvMaintenanceAndProcess", "END", "Status : " + status + ", isON : " + isON, DateTime.Now);
+                return isON;
+            }
+            catch (Exception e)
+            {
+                Log("checkSrvMaintenanceAndProcess", "ERROR", "Exception message : " + e.Message, DateTime.Now);
+                return false;
+            }
+            finally
+            {
+                if (con != null && con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// The system accounts; AccountNo stays encrypted. Null on error.
+        /// </summary>
+        public List<Model.SysAccount> getSysAccounts()
+        {
+            SqlCommand cmd = null;
+            SqlConnection con = null;
+            try
+            {
+                Log("getSysAccounts", "START", "No Parameters are available", DateTime.Now);
+                List<Model.SysAccount> accounts = new List<Model.SysAccount>();
+                con = new SqlConnection(conString);
+                cmd = new SqlCommand("select Description, AccountNo from SysAccounts", con);
+                con.Open();
+                using (SqlDataReader dr = cmd.ExecuteReader())
+                {
+                    while (dr.Read())
+                    {
+                        accounts.Add(new Model.SysAccount
+                        {
+                            Description = dr["Description"] == DBNull.Value ? "" : dr["Description"].ToString(),
+                            AccountNo = dr["AccountNo"] == DBNull.Value ? "" : dr["AccountNo"].ToString()
+                        });
+                    }
+                }
+                con.Close();
+                Log("getSysAccounts", "END", "List size : " + accounts.Count, DateTime.Now);
+                return accounts;
+            }
+            catch (Exception e)
+            {
+                Log("getSysAccounts", "ERROR", "Exception message : " + e.Message, DateTime.Now);
+                return null;
+            }
+            finally
+            {
+                if (con != null && con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Records a paid standing order in SO_History, where GetPendingStandingOrders finds it
+        /// through its MapToTrans. "True" when one row was added, "False", or "error".
+        /// </summary>
+        public string pushStandingOrder(Model.StandingOrder SO)
+        {
+            return executeNonQuery("pushStandingOrder", serializeToJSON(SO),
+                "insert into SO_History (MerchantID, MerchantSOID, IBAN, SOType, XLSFilePath, TotalAmount, TotalFee, TotalCommission, MapToTrans, TotalNbrOfRecords, SOUniqueNumber, IsExecuted, DateCreated) "
+                + "values (@MerchantID, @MerchantSOID, @IBAN, @SOType, @XLSFilePath, @TotalAmount, @TotalFee, @TotalCommission, @MapToTrans, @TotalNbrOfRecords, @SOUniqueNumber, 0, @DateCreated)",
+                rows => rows == 1,
+                new Dictionary<string, object>
+                {
+                    { "@MerchantID", SO.MerchantID }, { "@MerchantSOID", SO.MerchantSOID }, { "@IBAN", SO.IBAN },
+                    { "@SOType", SO.SOType }, { "@XLSFilePath", SO.XLSFilePath ?? "" }, { "@TotalAmount", SO.TotalAmount },
+                    { "@TotalFee", SO.TotalFee }, { "@TotalCommission", SO.TotalCommission }, { "@MapToTrans", SO.MapToTrans },
+                    { "@TotalNbrOfRecords", SO.TotalNbrOfRecords }, { "@SOUniqueNumber", SO.SOUniqueNumber },
+                    { "@DateCreated", DateTime.Now.ToString("yyyyMMddHHmmssfff") }
+                });
+        }
+
+        /// <summary>
+        /// Stores now as the merchant's LastSOExecutionDate, in the yyMMddHHmmssfff form that
+        /// getMerchantPaymentsHistory parses.
+        /// </summary>
+        public string updateMerchantLastSODate(int merchantID)
+        {
+            return executeNonQuery("updateMerchantLastSODate", "MerchantID : " + merchantID,
+                "update MERCHANT_SO set LastSOExecutionDate=@LastSOExecutionDate where MERCHANTID=@MerchantID and STATUS='ACTIVE'",
+                rows => rows >= 1,
+                new Dictionary<string, object> { { "@LastSOExecutionDate", DateTime.Now.ToString("yyMMddHHmmssfff") }, { "@MerchantID", merchantID } });
+        }
+
+        /// <summary>
+        /// Flags every transaction whose TranSimID is in the comma list (1 reconciled, 5 submit
+        /// API error). "True" only when each of them was flagged.
+        /// </summary>
+        public string updateTransactionReconciliationStatus(string tranSimIDs, int flag)
+        {
+            List<string> ids = new List<string>(new HashSet<string>(tranSimIDs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)));
+            Dictionary<string, object> parameters = new Dictionary<string, object> { { "@isReconciled", flag } };
+            for (int i = 0; i < ids.Count; i++)
+                parameters.Add("@TranSimID" + i, ids[i].Trim());
+            return executeNonQuery("updateTransactionReconciliationStatus", "TranSimIDs : " + tranSimIDs + ", flag : " + flag,
+                "update MERCHANT_TRANSACTIONS set isReconciled=@isReconciled where TranSimID in (" + string.Join(",", new List<string>(parameters.Keys).GetRange(1, ids.Count)) + ")",
+                rows => ids.Count > 0 && rows == ids.Count, parameters);
+        }
+
+        /// <summary>
+        /// Adds a back-office notification. "True" when it was added, "False", or "error".
+        /// </summary>
+        public string pushBOModuleNotification(Model.ModuleNotification notification)
+        {
+            return executeNonQuery("pushBOModuleNotification", serializeToJSON(notification),
+                "insert into BO_ModuleNotifications (subject, body, date, module_name, priority) values (@subject, @body, @date, @module_name, @priority)",
+                rows => rows == 1,
+                new Dictionary<string, object>
+                {
+                    { "@subject", notification.subject ?? "" }, { "@body", notification.body ?? "" },
+                    { "@date", notification.date.ToString("yyyyMMddHHmmssfff") }, { "@module_name", notification.module_name ?? "" },
+                    { "@priority", notification.priority }
+                });
+        }
+
+        /// <summary>
+        /// Runs one statement with its parameters on its own connection and returns
+        /// isSuccess(rows) as "True"/"False", or "error" on an exception.
+        /// </summary>
+        private string executeNonQuery(string method, string parametersLog, string sql, Func<int, bool> isSuccess, Dictionary<string, object> parameters)
+        {
+            SqlCommand cmd = null;
+            SqlConnection con = null;
+            try
+            {
+                Log(method, "START", parametersLog, DateTime.Now);
+                con = new SqlConnection(conString);
+                cmd = new SqlCommand(sql, con);
+                foreach (KeyValuePair<string, object> parameter in parameters)
+                    cmd.Parameters.AddWithValue(parameter.Key, parameter.Value ?? (object)DBNull.Value);
+                con.Open();
+                int rows = cmd.ExecuteNonQuery();
+                con.Close();
+                string status = isSuccess(rows).ToString();
+                Log(method, "END", "Rows : " + rows + ", Status : " + status, DateTime.Now);
+                return status;
+            }
+            catch (Exception e)
+            {
+                Log(method, "ERROR", "Exception message : " + e.Message, DateTime.Now);
+                return "error";
+            }
+            finally
+            {
+                if (con != null && con.State == ConnectionState.Open)
+                {
+                    con.Close();
+                }
+            }
         }
 
     }

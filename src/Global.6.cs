@@ -1177,7 +1177,7 @@ namespace elriDor
                         // The special merchant gets four definitions: a grouped PDF and an
                         // ungrouped XLS for lap 1, then the same pair for lap 2. Note that the
                         // names are crossed; solutionReportStringCCSTalvirio holds the lap-2 XLS.
-                        if (MerchantID == Convert.ToInt32(GARVANEXMerchantID))
+                        if (MerchantID == Convert.ToInt32(CSCMerchantID))
                         {
                             //pdf generation
                             SOPaymentDetails[0].reportLap = 1;
@@ -1227,7 +1227,7 @@ namespace elriDor
                             reportNameAndExt.Add(".xls", SOPaymentDetails[0].pushedValues[0][indexForMerchantIDFromQUERY] + "_" + dateNowWithformat);
                             reportNameAndReports.Add(".pdf", rvReportViewerPDF.LocalReport);
                             reportNameAndReports.Add(".xls", rvReportViewerXLS.LocalReport);
-                            if (MerchantID == Convert.ToInt32(GARVANEXMerchantID))
+                            if (MerchantID == Convert.ToInt32(CSCMerchantID))
                             {
 
                                 rvReportViewerXLSCSCTalvirio.LocalReport.LoadReportDefinition(new StringReader(solutionReportStringCCSTalvirio));
@@ -1242,10 +1242,10 @@ namespace elriDor
                                 rvReportViewerPDFCSCTalvirio.LocalReport.Refresh();
                                 // The extra pair for the special merchant is named with the
                                 // MerchantID field instead of the row value.
-                                reportNameAndExt.Add(".pdfGARVANEXTalvirio", MerchantID + "_" + dateNowWithformat);
-                                reportNameAndExt.Add(".xlsGARVANEXTalvirio", MerchantID + "_" + dateNowWithformat);
-                                reportNameAndReports.Add(".pdfGARVANEXTalvirio", rvReportViewerPDFCSCTalvirio.LocalReport);
-                                reportNameAndReports.Add(".xlsGARVANEXTalvirio", rvReportViewerXLSCSCTalvirio.LocalReport);
+                                reportNameAndExt.Add(".pdfCalreRix", MerchantID + "_" + dateNowWithformat);
+                                reportNameAndExt.Add(".xlsCalreRix", MerchantID + "_" + dateNowWithformat);
+                                reportNameAndReports.Add(".pdfCalreRix", rvReportViewerPDFCSCTalvirio.LocalReport);
+                                reportNameAndReports.Add(".xlsCalreRix", rvReportViewerXLSCSCTalvirio.LocalReport);
                             }
                             // Export gets every report and its name. reportPath stays "" if
                             // rendering fails, and that empty string is what gets returned.

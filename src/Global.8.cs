@@ -11,7 +11,6 @@ using elriDor.Model;
 using System.Windows.Forms;
 using PdfSharp;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.Printing;
 using Microsoft.Reporting.WinForms;
 
 namespace elriDor

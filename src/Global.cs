@@ -830,7 +830,7 @@ namespace elriDor
 
             this.GETPayment = utilities["GETPayment"];
 
-            this.PRODUCTION_GETPayment = utilities["GETPayment"];
+            this.PRODUCTION_GETPayment = utilities["PRODUCTION_GETPayment"];
         }
 
         /// <summary>

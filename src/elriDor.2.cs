@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.ServiceProcess;
-using elriDor.Controller;
 using elriDor.Model;
 using System.Timers;
 using Microsoft.WindowsAzure.Storage.Blob;

@@ -20,8 +20,6 @@ namespace elriDor
     public partial class elriDor : ServiceBase
     {
 
-        private System.Timers.Timer RecTimer = new System.Timers.Timer();
-        public int RecTimerTick = 0;
        
      
         /// <summary>

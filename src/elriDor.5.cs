@@ -5,7 +5,6 @@ using System.ServiceProcess;
 using elriDor.Model;
 using Microsoft.WindowsAzure.Storage.Blob;
 using System.Timers;
-using encDec = elriDor.EncryptDecrypt;
 using Microsoft.WindowsAzure.Storage;
 
 namespace elriDor

@@ -1,0 +1,42 @@
+#!/usr/bin/env bash
+# Builds and starts the stand-ins in the background (start [--fresh]), or stops them (stop).
+# --fresh starts the SQL Server stand-in on an empty store loaded from db/schema.sql and db/seed.sql.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+run="$root/.run"
+mkdir -p "$run"
+
+wait_port() {
+    for _ in $(seq 1 120); do
+        (echo >"/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.5
+    done
+    echo "port $1 did not open" >&2
+    return 1
+}
+
+start() {  # name port command...
+    local name=$1 port=$2
+    shift 2
+    "$@" >"$run/$name.log" 2>&1 &
+    echo $! >"$run/$name.pid"
+    wait_port "$port"
+    echo "$name listening on $port (log: .run/$name.log)"
+}
+
+case "${1:-start}" in
+start)
+    bash "$0" stop
+    [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data"
+    dotnet build "$root/stubs/SqlServer" -c Release -v q -nologo >/dev/null
+    SQLSTANDIN_DATA="$root/stubs/SqlServer/data" start sqlserver 14330 \
+        dotnet "$root/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll" 14330 "$root/db/schema.sql" "$root/db/seed.sql"
+    ;;
+stop)
+    for pid in "$run"/*.pid; do
+        [ -e "$pid" ] || continue
+        kill "$(cat "$pid")" 2>/dev/null || true
+        rm -f "$pid"
+    done
+    ;;
+esac
