@@ -28,9 +28,12 @@ case "${1:-start}" in
 start)
     bash "$0" stop
     [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data"
-    dotnet build "$root/stubs/SqlServer" -c Release -v q -nologo >/dev/null
+    for stub in SqlServer BankApi; do
+        dotnet build "$root/stubs/$stub" -c Release -v q -nologo >/dev/null
+    done
     SQLSTANDIN_DATA="$root/stubs/SqlServer/data" start sqlserver 14330 \
         dotnet "$root/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll" 14330 "$root/db/schema.sql" "$root/db/seed.sql"
+    start bankapi 18081 dotnet "$root/stubs/BankApi/bin/Release/net10.0/BankApi.dll" 18081
     ;;
 stop)
     for pid in "$run"/*.pid; do
