@@ -35,3 +35,7 @@ INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES
 ('POSTInitiatePayment', '/payments', 0), ('POSTInitiatePayment', '/payments', 1),
 ('POSTSubmitPayment', '/payments/PaymentID/submit', 0), ('POSTSubmitPayment', '/payments/PaymentID/submit', 1),
 ('GETPayment', '/payments/PaymentID', 0), ('GETPayment', '/payments/PaymentID', 1);
+
+-- Azurite's blob service (account devstoreaccount1, the emulator's published development key):
+-- an account SAS for blob containers and objects, valid until 2099, with the logo container's name.
+INSERT INTO Blob_SAS_Tokens (SAS_Token, Token_Status, System) VALUES ('http://localhost:10000/devstoreaccount1/merchantlogos?sv=2018-03-28&ss=b&srt=sco&sp=rwdlac&st=2026-01-01T00:00:00Z&se=2099-12-31T00:00:00Z&spr=https,http&sig=rbYZiq5fjRRmnoreeuGPCluHvuTkMg0PBjbRzXkT%2BBI%3D', 'Active', 'BO');

@@ -28,12 +28,17 @@ case "${1:-start}" in
 start)
     bash "$0" stop
     [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data"
-    for stub in SqlServer BankApi; do
+    for stub in SqlServer BankApi SmsService Smtp; do
         dotnet build "$root/stubs/$stub" -c Release -v q -nologo >/dev/null
     done
     SQLSTANDIN_DATA="$root/stubs/SqlServer/data" start sqlserver 14330 \
         dotnet "$root/stubs/SqlServer/bin/Release/net10.0/SqlServer.dll" 14330 "$root/db/schema.sql" "$root/db/seed.sql"
     start bankapi 18081 dotnet "$root/stubs/BankApi/bin/Release/net10.0/BankApi.dll" 18081
+    start sms 18082 dotnet "$root/stubs/SmsService/bin/Release/net10.0/SmsService.dll" 18082
+    OPENSSL_CONF="$root/stubs/Smtp/openssl.cnf" start smtp 2525 dotnet "$root/stubs/Smtp/bin/Release/net10.0/Smtp.dll" 2525
+    [ -d "$root/stubs/Azurite/node_modules/azurite" ] || (cd "$root/stubs/Azurite" && npm install --no-audit --no-fund --silent)
+    start azurite 10000 "$root/stubs/Azurite/node_modules/.bin/azurite-blob" --blobHost 127.0.0.1 --blobPort 10000 \
+        --location "$root/stubs/Azurite/data" --skipApiVersionCheck --loose --silent
     ;;
 stop)
     for pid in "$run"/*.pid; do

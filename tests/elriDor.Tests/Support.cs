@@ -69,3 +69,13 @@ namespace elriDor.Tests
         public static int Flag(int tranSimId) => Db.Count("select isReconciled from MERCHANT_TRANSACTIONS where TranSimID = @p0", tranSimId);
     }
 }
+
+namespace elriDor.Tests
+{
+    internal static class Paths
+    {
+        public static string Root => System.IO.Path.GetFullPath(System.IO.Path.Combine(ServiceTests.RunFolder, "..", "..", "..", ".."));
+        public static string SmsLog => System.IO.Path.Combine(Root, "stubs", "SmsService", "sms.log");
+        public static string[] Mails() => System.IO.Directory.GetFiles(System.IO.Path.Combine(Root, "stubs", "Smtp", "mail"), "*.eml");
+    }
+}
