@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds and starts the stand-ins in the background (start [--fresh]), or stops them (stop).
-# --fresh starts the SQL Server stand-in on an empty store loaded from db/schema.sql and db/seed.sql.
+# --fresh starts the SQL Server stand-in on an empty store loaded from db/schema.sql and db/seed.sql,
+# and the bank API with no tokens or payments.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
@@ -27,7 +28,7 @@ start() {  # name port command...
 case "${1:-start}" in
 start)
     bash "$0" stop
-    [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data"
+    [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data" "$root/stubs/BankApi/data"
     for stub in SqlServer BankApi SmsService Smtp; do
         dotnet build "$root/stubs/$stub" -c Release -v q -nologo >/dev/null
     done

@@ -1,7 +1,9 @@
 // Stand-in for the bank's REST API (token, initiate, submit and get payment), on this machine.
 // Usage: dotnet BankApi.dll <port>. The client credentials are those of db/seed.sql's Utilities rows
 // (BANKAPI_CLIENT_ID, BANKAPI_CLIENT_SECRET, BANKAPI_USERNAME, BANKAPI_PASSWORD override them); the
-// OTP is 1234. State is kept in memory; every request is logged to standard output.
+// OTP is 1234. The payer account holds BANKAPI_BALANCE (default 1,000,000): a submit above what is
+// left is refused. Tokens, payments and the balance are kept in data/state.json under its folder, so
+// a restart forgets nothing; every request is logged to standard output.
 using System.Collections.Concurrent;
 using System.Numerics;
 using System.Text.Json;
@@ -12,8 +14,34 @@ string Setting(string name, string fallback) => Environment.GetEnvironmentVariab
 string clientId = Setting("BANKAPI_CLIENT_ID", "elridor-client"), clientSecret = Setting("BANKAPI_CLIENT_SECRET", "elridor-secret");
 string user = Setting("BANKAPI_USERNAME", "elridor"), userPassword = Setting("BANKAPI_PASSWORD", "elridor-pass");
 const string Otp = "1234";
+decimal balance = decimal.Parse(Setting("BANKAPI_BALANCE", "1000000"), System.Globalization.CultureInfo.InvariantCulture);
 var tokens = new ConcurrentDictionary<string, DateTime>();
 var payments = new ConcurrentDictionary<string, JsonObject>();
+string stateFile = Setting("BANKAPI_STATE", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "data", "state.json")));
+if (File.Exists(stateFile))
+{
+    var state = JsonNode.Parse(File.ReadAllText(stateFile)).AsObject();
+    balance = state["balance"].GetValue<decimal>();
+    foreach (var t in state["tokens"].AsObject())
+        tokens[t.Key] = t.Value.GetValue<DateTime>();
+    foreach (var p in state["payments"].AsObject())
+        payments[p.Key] = p.Value.DeepClone().AsObject();
+}
+
+void Save()
+{
+    lock (payments)
+    {
+        var state = new JsonObject { ["balance"] = balance, ["tokens"] = new JsonObject(), ["payments"] = new JsonObject() };
+        foreach (var t in tokens)
+            state["tokens"][t.Key] = t.Value;
+        foreach (var p in payments)
+            lock (p.Value)
+                state["payments"][p.Key] = p.Value.DeepClone();
+        Directory.CreateDirectory(Path.GetDirectoryName(stateFile));
+        File.WriteAllText(stateFile, state.ToJsonString());
+    }
+}
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
@@ -29,8 +57,13 @@ app.Use(async (context, next) =>
     Console.WriteLine($"{DateTime.Now:O} {context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode} {body}");
 });
 
+// Replies are written as JSON nodes, so member names stay as they are, and chunked: Mono's
+// HttpWebRequest keeps a connection busy after some Content-Length replies that are read but not
+// closed, and the service never closes them.
+IResult Json(JsonNode node, int status = 200) => Results.Json(node, statusCode: status);
+
 IResult Error(int status, string code, string message) =>
-    Results.Json(new { ErrorCode = code, ErrorMessage = message, ResponseMessage = message }, statusCode: status);
+    Json(new JsonObject { ["ErrorCode"] = code, ["ErrorMessage"] = message, ["ResponseMessage"] = message }, status);
 
 bool Authorized(HttpRequest request) =>
     request.Headers["X-IBM-Client-Id"] == clientId
@@ -62,10 +95,11 @@ app.MapPost("/oauth2/token", async (HttpRequest request) =>
         return Error(401, "401", "Invalid client or user credentials");
     string token = Guid.NewGuid().ToString("N");
     tokens[token] = DateTime.Now.AddSeconds(3600);
-    return Results.Json(new
+    Save();
+    return Json(new JsonObject
     {
-        token_type = "Bearer", access_token = token, expires_in = "3600", scope = Field("scope") ?? "",
-        refresh_token = Guid.NewGuid().ToString("N"), consented_on = DateTimeOffset.Now.ToUnixTimeSeconds().ToString(), refresh_token_expires_in = "86400"
+        ["token_type"] = "Bearer", ["access_token"] = token, ["expires_in"] = "3600", ["scope"] = Field("scope") ?? "",
+        ["refresh_token"] = Guid.NewGuid().ToString("N"), ["consented_on"] = DateTimeOffset.Now.ToUnixTimeSeconds().ToString(), ["refresh_token_expires_in"] = "86400"
     });
 });
 
@@ -97,7 +131,8 @@ app.MapPost("/payments", async (HttpRequest request) =>
         ["Authorization"] = new JsonObject { ["Method"] = "OTP" }, ["TransactionHistoryList"] = new JsonArray()
     };
     payments[id] = History(payment, "PENDING AUTHORISATION");
-    return Results.Content(payment.ToJsonString(), "application/json");
+    Save();
+    return Json(payment.DeepClone());
 });
 
 app.MapPost("/payments/{id}/submit", async (HttpRequest request, string id) =>
@@ -114,8 +149,20 @@ app.MapPost("/payments/{id}/submit", async (HttpRequest request, string id) =>
     {
         if (payment["PaymentStatus"].GetValue<string>() != "PENDING AUTHORISATION")
             return Error(409, "1006", "Payment already submitted");
+        decimal amount = payment["TotalAmount"].GetValue<decimal>();
+        lock (tokens)
+        {
+            if (amount > balance)
+                return Error(422, "1007", "Insufficient funds");
+            balance -= amount;
+        }
         payment["ResponseMessage"] = "Payment submitted";
-        return Results.Content(History(payment, "PENDING EXECUTION").ToJsonString(), "application/json");
+        History(payment, "PENDING EXECUTION");
+    }
+    Save();
+    lock (payment)
+    {
+        return Json(payment.DeepClone());
     }
 });
 
@@ -133,7 +180,11 @@ app.MapGet("/payments/{id}", (HttpRequest request, string id) =>
             payment["ResponseMessage"] = "Payment executed";
             History(payment, "EXECUTED");
         }
-        return Results.Content(payment.ToJsonString(), "application/json");
+    }
+    Save();
+    lock (payment)
+    {
+        return Json(payment.DeepClone());
     }
 });
 
