@@ -39,3 +39,43 @@ INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES
 -- Azurite's blob service (account devstoreaccount1, the emulator's published development key):
 -- an account SAS for blob containers and objects, valid until 2099, with the logo container's name.
 INSERT INTO Blob_SAS_Tokens (SAS_Token, Token_Status, System) VALUES ('http://localhost:10000/devstoreaccount1/merchantlogos?sv=2018-03-28&ss=b&srt=sco&sp=rwdlac&st=2026-01-01T00:00:00Z&se=2099-12-31T00:00:00Z&spr=https,http&sig=rbYZiq5fjRRmnoreeuGPCluHvuTkMg0PBjbRzXkT%2BBI%3D', 'Active', 'BO');
+
+-- SO report layout. SOReport_ReportBuilder: the PDF template first (ReportDynamicEngine takes row 0),
+-- then the XLS template ({staticexcelso}), then the tokens it fills in: data sets, tablix, the
+-- embedded logo (its own Value) and the parameters.
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{staticpdfso}', '<?xml version="1.0" encoding="utf-8"?>
+<Report xmlns="http://schemas.microsoft.com/sqlserver/reporting/2010/01/reportdefinition" xmlns:rd="http://schemas.microsoft.com/SQLServer/reporting/reportdesigner">
+{DataSetsSources}
+<ReportSections><ReportSection><Body><ReportItems>{Tablix}</ReportItems><Height>7in</Height><Style /></Body><Width>11in</Width>
+<Page><PageHeight>21cm</PageHeight><PageWidth>29.7cm</PageWidth><LeftMargin>1cm</LeftMargin><RightMargin>1cm</RightMargin><Style /></Page></ReportSection></ReportSections>
+{ReportParametersAndLayout}
+{EmbeddedImageData}
+<rd:ReportUnitType>Inch</rd:ReportUnitType>
+</Report>');
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{staticexcelso}', '<?xml version="1.0" encoding="utf-8"?>
+<Report xmlns="http://schemas.microsoft.com/sqlserver/reporting/2010/01/reportdefinition" xmlns:rd="http://schemas.microsoft.com/SQLServer/reporting/reportdesigner">
+{DataSetsSources}
+<ReportSections><ReportSection><Body><ReportItems>{Tablix}</ReportItems><Height>7in</Height><Style /></Body><Width>29.4in</Width>
+<Page><PageHeight>21cm</PageHeight><PageWidth>29.7cm</PageWidth><LeftMargin>1cm</LeftMargin><RightMargin>1cm</RightMargin><Style /></Page></ReportSection></ReportSections>
+{ReportParametersAndLayout}
+{EmbeddedImageData}
+<rd:ReportUnitType>Inch</rd:ReportUnitType>
+</Report>');
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{DataSourcesSets}', '');
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{Tablix}', '');
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{EmbeddedImageData}', '<EmbeddedImages><EmbeddedImage Name="ixriRioLogo"><MIMEType>image/png</MIMEType><ImageData>iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4//8/AAX+Av4N70a4AAAAAElFTkSuQmCC</ImageData></EmbeddedImage></EmbeddedImages>');
+INSERT INTO SOReport_ReportBuilder (SODynamicReportXML, Value) VALUES ('{ReportParametersAndLayout}', '');
+
+-- The boxes above the table: the SO reference groups the rows; bankname shows the bank's name.
+INSERT INTO SOReport_firstTextBox (TextBoxName, TextBoxValue, isGroupingField) VALUES ('Merchant', 'MerchantName', 0), ('SO Reference', 'SOReference', 1), ('Bank', 'bankname', 0);
+
+-- The default columns (uspGetDSOPaymentDetails' fields), in their order.
+INSERT INTO SOReport_Default (ColumnName, ValueField, ExpressionString, isCustomizedColumnName, isCustomizedColumnValue, HasVisibility, isDefault, isGroupingField, Ordering, isMandatory, EndOfReport) VALUES
+('Transaction', 'TranSimID', NULL, 0, 0, 0, 1, 0, 1, 1, 0),
+('Time', 'TranTime', NULL, 0, 0, 0, 1, 0, 2, 1, 0),
+('Sender', 'SenderName', NULL, 0, 0, 0, 1, 0, 3, 0, 0),
+('Details', 'ReasonForTransfer', NULL, 0, 0, 0, 1, 0, 4, 0, 0),
+('Amount', 'Amount', NULL, 0, 0, 0, 1, 0, 5, 1, 0),
+('Commission', 'Commission', NULL, 0, 0, 0, 1, 0, 6, 1, 0),
+('Fee', 'Fee', NULL, 0, 0, 0, 1, 0, 7, 1, 0),
+('Net Amount', 'NetAmount', NULL, 0, 0, 0, 1, 0, 8, 1, 0);

@@ -48,6 +48,7 @@ namespace Microsoft.Reporting.WinForms
 
     public class LocalReport
     {
+        // A4 landscape at 96 dpi.
         private const int PageWidth = 1123, PageHeight = 794, Margin = 38, RowHeight = 20;
 
         public Collection<ReportDataSource> DataSources { get; } = new Collection<ReportDataSource>();
@@ -85,13 +86,26 @@ namespace Microsoft.Reporting.WinForms
                     {
                         g.Clear(Color.White);
                         for (int c = 0; c < table.Columns.Count; c++)
-                            g.DrawString(table.Columns[c].ColumnName, bold, Brushes.Black, new RectangleF(Margin + c * columnWidth, Margin, columnWidth, RowHeight));
+                            g.DrawString(table.Columns[c].Caption, bold, Brushes.Black, new RectangleF(Margin + c * columnWidth, Margin, columnWidth, RowHeight));
                         g.DrawLine(Pens.Black, Margin, Margin + RowHeight - 2, PageWidth - Margin, Margin + RowHeight - 2);
                         for (int r = page * rowsPerPage, line = 1; r < Math.Min(table.Rows.Count, (page + 1) * rowsPerPage); r++, line++)
                             for (int c = 0; c < table.Columns.Count; c++)
                                 g.DrawString(Convert.ToString(table.Rows[r][c]), font, Brushes.Black, new RectangleF(Margin + c * columnWidth, Margin + line * RowHeight, columnWidth, RowHeight));
                         Stream stream = createStream("page" + (page + 1), "jpg", null, "image/jpeg", false);
-                        bitmap.Save(stream, ImageFormat.Jpeg);
+                        using (MemoryStream jpeg = new MemoryStream())
+                        {
+                            bitmap.Save(jpeg, ImageFormat.Jpeg);
+                            byte[] bytes = jpeg.ToArray();
+                            // libgdiplus writes no density into the JFIF header: set 96 dpi, so that
+                            // the page image fills an A4 page.
+                            if (bytes.Length > 18 && bytes[6] == 'J' && bytes[7] == 'F' && bytes[8] == 'I' && bytes[9] == 'F')
+                            {
+                                bytes[13] = 1;
+                                bytes[14] = 0; bytes[15] = 96;
+                                bytes[16] = 0; bytes[17] = 96;
+                            }
+                            stream.Write(bytes, 0, bytes.Length);
+                        }
                     }
                 }
             }
@@ -110,7 +124,7 @@ namespace Microsoft.Reporting.WinForms
                 + "<Worksheet ss:Name=\"" + SecurityElement.Escape(table.TableName) + "\"><Table>\n");
             xml.Append("<Row>");
             foreach (DataColumn column in table.Columns)
-                xml.Append("<Cell><Data ss:Type=\"String\">").Append(SecurityElement.Escape(column.ColumnName)).Append("</Data></Cell>");
+                xml.Append("<Cell><Data ss:Type=\"String\">").Append(SecurityElement.Escape(column.Caption)).Append("</Data></Cell>");
             xml.Append("</Row>\n");
             foreach (DataRow row in table.Rows)
             {
