@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds and starts the stand-ins in the background (start [--fresh]), or stops them (stop).
 # --fresh starts the SQL Server stand-in on an empty store loaded from db/schema.sql and db/seed.sql,
-# and the bank API with no tokens or payments.
+# the bank API with no tokens or payments, and no saved mail or SMS.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
@@ -28,7 +28,7 @@ start() {  # name port command...
 case "${1:-start}" in
 start)
     bash "$0" stop
-    [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data" "$root/stubs/BankApi/data"
+    [ "${2:-}" = "--fresh" ] && rm -rf "$root/stubs/SqlServer/data" "$root/stubs/BankApi/data" "$root/stubs/Smtp/mail" "$root/stubs/SmsService/sms.log"
     for stub in SqlServer BankApi SmsService Smtp; do
         dotnet build "$root/stubs/$stub" -c Release -v q -nologo >/dev/null
     done
