@@ -15,6 +15,7 @@ namespace elriDor.Tests
         public EobdJobTests(ServiceFixture fixture)
         {
             this.fixture = fixture;
+            Data.CloseStandingOrders();
             Db.Execute("update SOExec_Config set EOBDTime = @p0", DateTime.Now.ToString("HH"));
         }
 

@@ -8,7 +8,11 @@ namespace elriDor.Tests
     {
         private readonly ServiceFixture fixture;
 
-        public RecJobTests(ServiceFixture fixture) => this.fixture = fixture;
+        public RecJobTests(ServiceFixture fixture) 
+        {
+            this.fixture = fixture;
+            Data.CloseStandingOrders();
+        }
 
         [Fact]
         public void ExecutedPaymentIsReconciledAndReported()

@@ -8,7 +8,11 @@ namespace elriDor.Tests
     {
         private readonly ServiceFixture fixture;
 
-        public RtJobTests(ServiceFixture fixture) => this.fixture = fixture;
+        public RtJobTests(ServiceFixture fixture) 
+        {
+            this.fixture = fixture;
+            Data.CloseStandingOrders();
+        }
 
         [Fact]
         public void RtTransactionIsPaidRecordedAndFlagged()

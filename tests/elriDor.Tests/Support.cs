@@ -66,6 +66,9 @@ namespace elriDor.Tests
                 merchant, amount, fee, tranType, reason, Encrypt("96170000009", "<PHONE_AES_KEY>"), DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("yyyyMMddHHmmssfff")));
         }
 
+        /// <summary>Closes the standing orders of earlier tests, so that a job run sees only the current test's.</summary>
+        public static void CloseStandingOrders() => Db.Execute("update MERCHANT_SO set STATUS = 'CLOSED' where STATUS = 'ACTIVE'");
+
         public static int Flag(int tranSimId) => Db.Count("select isReconciled from MERCHANT_TRANSACTIONS where TranSimID = @p0", tranSimId);
     }
 }
