@@ -47,9 +47,10 @@ namespace elriDor.Tests
         public static string Encrypt(string text, string key) => Aes.AesEncryptString(text, key);
 
         /// <summary>A merchant with one ACTIVE standing order of soType paying to iban.</summary>
-        public static int Merchant(string soType, string iban, decimal commission = 2, decimal minAmount = 0, bool isWallet = false, bool isPrepaid = false)
+        public static int Merchant(string soType, string iban, decimal commission = 2, decimal minAmount = 0, bool isWallet = false, bool isPrepaid = false, int merchant = 0)
         {
-            int merchant = NewId();
+            merchant = merchant == 0 ? NewId() : merchant;
+            Db.Execute("delete from MERCHANTS where MerchantID = @p0", merchant);
             Db.Execute("insert into MERCHANTS (MerchantID, MerchantName, MerchantEmail, ImageUrl, additionalInfo, type) values (@p0, @p1, @p2, '', '{}', 'SHOP')",
                 merchant, "Merchant " + merchant, "merchant" + merchant + "@elridor.local");
             Db.Execute("insert into MERCHANT_SO (MERCHANTID, SOType, IBAN, Name, country, currency, commission, SOMINAMOUNT, SOMinAmount_LimitDays, isWalletSO, isPrepaid, LastSOExecutionDate, STATUS) "
@@ -68,6 +69,15 @@ namespace elriDor.Tests
 
         /// <summary>Closes the standing orders of earlier tests, so that a job run sees only the current test's.</summary>
         public static void CloseStandingOrders() => Db.Execute("update MERCHANT_SO set STATUS = 'CLOSED' where STATUS = 'ACTIVE'");
+
+        /// <summary>An executed standing order of the merchant's transactions, recorded at the given time.</summary>
+        public static string ExecutedStandingOrder(int merchant, string iban, DateTime date, params int[] transactions)
+        {
+            string mapToTrans = string.Join(",", transactions);
+            Db.Execute("insert into SO_History (MerchantID, MerchantSOID, IBAN, SOType, TotalAmount, TotalFee, TotalCommission, MapToTrans, TotalNbrOfRecords, SOUniqueNumber, IsExecuted, DateCreated) values (@p0, 1, @p1, 'EOBD', 100, 1, 2, @p2, @p3, @p4, 1, @p5)",
+                merchant, iban, mapToTrans, transactions.Length, "SO" + merchant + transactions[0], date.ToString("yyyyMMddHHmmssfff"));
+            return mapToTrans;
+        }
 
         public static int Flag(int tranSimId) => Db.Count("select isReconciled from MERCHANT_TRANSACTIONS where TranSimID = @p0", tranSimId);
     }
