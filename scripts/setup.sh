@@ -22,8 +22,9 @@ if [ ! -f "$certs/smtp.pfx" ]; then
     openssl pkcs12 -export -out smtp.pfx -inkey smtp.key -in smtp.crt -passout pass:
     cd - >/dev/null
 fi
-if ! cmp -s "$certs/ca.crt" /usr/local/share/ca-certificates/elridor-standin-ca.crt; then
-    cp "$certs/ca.crt" /usr/local/share/ca-certificates/elridor-standin-ca.crt
+trusted=/usr/local/share/ca-certificates/elridor-standin-ca-$(openssl x509 -in "$certs/ca.crt" -noout -serial | cut -d= -f2).crt
+if [ ! -f "$trusted" ]; then
+    cp "$certs/ca.crt" "$trusted"
     update-ca-certificates >/dev/null
     cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 fi

@@ -268,6 +268,7 @@ namespace elriDor
                 string currentEODMonth = DateTime.Now.AddDays(-1).ToString("yyyyMMdd");
 
                 EODTimer.Enabled = false;
+                EODTimerTick++;
 
                 SOExec_Config SOExecConfig = Global.getInstance("EOD").getSOConfig();
 

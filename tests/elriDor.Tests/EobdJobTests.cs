@@ -21,6 +21,15 @@ namespace elriDor.Tests
 
         private void Run() => fixture.Service.EOBDWorkProcess(null, null);
 
+        /// <summary>An active wallet of a new user, found by its IBAN; returns the user's id.</summary>
+        private static int Wallet(string iban, decimal balance, decimal maxBalance)
+        {
+            int user = Data.NewId();
+            Db.Execute("insert into user_master (UserID, fname, lname, mobileNo) values (@p0, 'Wallet', 'Owner', '96170000003')", user);
+            Db.Execute("insert into WALLETS (UserID, number, status, Type, Balance, MaxBalanceAmount) values (@p0, @p1, 'ACTIVE', 'PERSONAL', @p2, @p3)", user, Data.Encrypt(iban, "AES_KEY_16_CHARS"), balance, maxBalance);
+            return user;
+        }
+
         [Fact]
         public void StandingOrderIsPaidThroughTheBankRecordedAndFlagged()
         {
@@ -64,9 +73,7 @@ namespace elriDor.Tests
         public void WalletStandingOrderCreditsTheWallet()
         {
             string iban = Data.AstroIban(Data.NewId());
-            int user = Data.NewId();
-            Db.Execute("insert into user_master (UserID, fname, lname, mobileNo) values (@p0, 'Wallet', 'Owner', '96170000003')", user);
-            Db.Execute("insert into WALLETS (UserID, number, status, Type, Balance, MaxBalanceAmount) values (@p0, @p1, 'ACTIVE', 'PERSONAL', 10, 10000)", user, Data.Encrypt(iban, "AES_KEY_16_CHARS"));
+            int user = Wallet(iban, 10m, 10000m);
             int merchant = Data.Merchant("EOBD", iban, commission: 0, isWallet: true);
             int tran = Data.Transaction(merchant, 80m);
 
@@ -81,9 +88,7 @@ namespace elriDor.Tests
         public void WalletOverItsMaximumBalanceIsNotCredited()
         {
             string iban = Data.AstroIban(Data.NewId());
-            int user = Data.NewId();
-            Db.Execute("insert into user_master (UserID, fname, lname, mobileNo) values (@p0, 'Full', 'Wallet', '96170000004')", user);
-            Db.Execute("insert into WALLETS (UserID, number, status, Type, Balance, MaxBalanceAmount) values (@p0, @p1, 'ACTIVE', 'PERSONAL', 950, 1000)", user, Data.Encrypt(iban, "AES_KEY_16_CHARS"));
+            int user = Wallet(iban, 950m, 1000m);
             int merchant = Data.Merchant("EOBD", iban, commission: 0, isWallet: true);
             int tran = Data.Transaction(merchant, 80m);
             int mails = Mail.Count("WalletSO MaxBalance Reached");

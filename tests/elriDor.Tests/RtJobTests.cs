@@ -59,5 +59,24 @@ namespace elriDor.Tests
             Assert.Equal(1, Db.Count("select count(*) from SO_History where MapToTrans = @p0", tran.ToString()));
             Assert.Equal(notifications + 1, Db.Count("select count(*) from BO_ModuleNotifications where subject = 'RT SO' and module_name = 'Standing Order' and priority = 1"));
         }
+
+        [Fact]
+        public void NothingIsPaidWhileTheServiceIsInMaintenance()
+        {
+            int merchant = Data.Merchant("RT", Data.AstroIban(Data.NewId()));
+            int tran = Data.Transaction(merchant, 10m);
+            Db.Execute("update SOExec_SrvDetails set status = 'MAINTENANCE'");
+            try
+            {
+                fixture.Service.RTWorkProcess(null, null);
+            }
+            finally
+            {
+                Db.Execute("update SOExec_SrvDetails set status = 'ON'");
+            }
+
+            Assert.Equal(0, Data.Flag(tran));
+            Assert.Equal(0, Db.Count("select count(*) from External_Payments where MapToTrans = @p0", tran.ToString()));
+        }
     }
 }
