@@ -14,7 +14,7 @@ certs="$root/stubs/Smtp/certs"
 if [ ! -f "$certs/smtp.pfx" ]; then
     mkdir -p "$certs"
     cd "$certs"
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=elriDor stand-in CA" -keyout ca.key -out ca.crt \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=elriDor stand-in CA $(date +%s%N)" -keyout ca.key -out ca.crt \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout smtp.key -out smtp.csr 2>/dev/null
     printf "subjectAltName=DNS:localhost\nextendedKeyUsage=serverAuth\n" >smtp.ext
