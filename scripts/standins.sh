@@ -22,6 +22,12 @@ start() {  # name port command...
     "$@" >"$run/$name.log" 2>&1 &
     echo $! >"$run/$name.pid"
     wait_port "$port"
+    sleep 0.5
+    if ! kill -0 "$(cat "$run/$name.pid")" 2>/dev/null; then
+        echo "$name did not start (is port $port in use?):" >&2
+        tail -5 "$run/$name.log" >&2
+        return 1
+    fi
     echo "$name listening on $port (log: .run/$name.log)"
 }
 
