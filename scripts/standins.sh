@@ -50,7 +50,10 @@ start)
 stop)
     for pid in "$run"/*.pid; do
         [ -e "$pid" ] || continue
-        kill "$(cat "$pid")" 2>/dev/null || true
+        p=$(cat "$pid")
+        kill "$p" 2>/dev/null || true
+        for _ in $(seq 1 20); do kill -0 "$p" 2>/dev/null || break; sleep 0.25; done
+        kill -9 "$p" 2>/dev/null || true
         rm -f "$pid"
     done
     ;;
