@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using elriDor.Model;
 using Xunit;
 
@@ -20,6 +21,25 @@ namespace elriDor.Tests
             Assert.Single(row);
             Assert.Equal("elriDor", row[0]["srv_Name"]);
             Assert.Equal("20260102030405006", row[0]["date"]);
+        }
+
+        [Fact]
+        public void LogFallsBackToItsTextFileWhenTheDatabaseDoesNotAnswer()
+        {
+            string connection = rec.LogConString, text = "file log " + Guid.NewGuid();
+            try
+            {
+                rec.LogConString = "Data Source=localhost,1;User ID=x;Password=x;Connect Timeout=2";
+                rec.Log("TEST", "CHECK", text, DateTime.Now);
+            }
+            finally
+            {
+                rec.LogConString = connection;
+            }
+
+            string file = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "SOExec_Logs", DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), DateTime.Now.ToString("dd"), DateTime.Now.ToString("dd") + ".txt");
+            Assert.Contains("eventName : TEST, eventType : CHECK, description : \"" + text + "\"", File.ReadAllText(file));
+            Assert.Equal(0, Db.Count("select count(*) from SOExec_Logs where description = @p0", text));
         }
 
         [Fact]
