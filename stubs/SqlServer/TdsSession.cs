@@ -12,7 +12,8 @@ namespace SqlServerStandIn;
 public class TdsSession
 {
     private const int PacketSize = 4096;
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    /// <summary>The server's default collation (Latin1_General_CI_AS), sent at login and with every text column.</summary>
+    internal static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private readonly TcpClient client;
     private readonly NetworkStream stream;
     private readonly Store store;
@@ -369,7 +370,6 @@ public class PayloadReader
 /// <summary>Writes the token stream of a response.</summary>
 public class TokenWriter
 {
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private readonly MemoryStream ms = new();
 
     public byte[] ToArray() => ms.ToArray();
@@ -443,7 +443,6 @@ public class TokenWriter
 public class SqlType
 {
     private enum Kind { Int, BigInt, Bit, Decimal, Float, NVarChar }
-    private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     private Kind kind;
     private int precision = 18, scale = 2;
 
@@ -491,7 +490,7 @@ public class SqlType
         Kind.Bit => new byte[] { 0x68, 1 },
         Kind.Decimal => new byte[] { 0x6A, 17, (byte)precision, (byte)scale },
         Kind.Float => new byte[] { 0x6D, 8 },
-        _ => new byte[] { 0xE7, 0xFF, 0xFF }.Concat(Collation).ToArray()
+        _ => new byte[] { 0xE7, 0xFF, 0xFF }.Concat(TdsSession.Collation).ToArray()
     };
 
     public byte[] Value(object v)
