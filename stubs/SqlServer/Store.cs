@@ -9,6 +9,7 @@ public class Column
 {
     public string Name;
     public string DeclType;
+    public bool IsExpression;
 }
 
 /// <summary>One statement's outcome: a result set (Columns not null) or a count of rows changed.</summary>
@@ -161,8 +162,9 @@ public class Store
         if (reader.FieldCount > 0)
         {
             result.Columns = new List<Column>();
+            var schema = reader.GetSchemaTable();
             for (int i = 0; i < reader.FieldCount; i++)
-                result.Columns.Add(new Column { Name = reader.GetName(i) });
+                result.Columns.Add(new Column { Name = reader.GetName(i), IsExpression = (bool)schema.Rows[i]["IsExpression"] });
             bool first = true;
             while (reader.Read())
             {

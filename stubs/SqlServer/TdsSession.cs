@@ -420,7 +420,7 @@ public class TokenWriter
 
     public void ResultSet(StatementResult result)
     {
-        var types = result.Columns.Select((c, i) => SqlType.For(c.DeclType, result.Rows.Select(r => r[i]))).ToList();
+        var types = result.Columns.Select((c, i) => SqlType.For(c.DeclType, c.IsExpression, result.Rows.Select(r => r[i]))).ToList();
         ms.WriteByte(0x81);
         ms.Write(BitConverter.GetBytes((ushort)result.Columns.Count));
         for (int i = 0; i < result.Columns.Count; i++)
@@ -439,15 +439,24 @@ public class TokenWriter
     }
 }
 
-/// <summary>The SQL Server type a result column is sent as, from its declared SQLite type.</summary>
+/// <summary>
+/// The SQL Server type a result column is sent as, from its declared SQLite type. An expression has
+/// no declared type, only its first value's storage class: when any of its values is not whole it is
+/// sent as decimal of their scale, at least 2, as SQL Server sends arithmetic on DECIMAL(18,2).
+/// </summary>
 public class SqlType
 {
     private enum Kind { Int, BigInt, Bit, Decimal, Float, NVarChar }
     private Kind kind;
     private int precision = 18, scale = 2;
 
-    public static SqlType For(string declType, IEnumerable<object> values)
+    public static SqlType For(string declType, bool isExpression, IEnumerable<object> values)
     {
+        var inv = CultureInfo.InvariantCulture;
+        int places = !isExpression ? -1 : values.Where(v => v is double or decimal).Select(v => Math.Round(Convert.ToDecimal(v, inv), 10))
+            .Where(d => d != decimal.Truncate(d)).Select(d => d.ToString(inv).TrimEnd('0').Split('.')[1].Length).DefaultIfEmpty(-1).Max();
+        if (places >= 0)
+            declType = "DECIMAL(28," + Math.Max(2, places) + ")";
         string t = (declType ?? "").ToUpperInvariant();
         var type = new SqlType();
         var m = System.Text.RegularExpressions.Regex.Match(t, @"\((\d+)\s*(,\s*(\d+))?\)");

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 namespace elriDor.Tests
@@ -10,13 +11,14 @@ namespace elriDor.Tests
     [Collection("service")]
     public class ReportTests
     {
+        private static readonly XNamespace Sheet = "urn:schemas-microsoft-com:office:spreadsheet";
         private readonly Global rt = Global.getInstance("false");
 
         [Fact]
         public void ReportOfAStandingOrderIsMailedAsPdfAndXls()
         {
             int merchant = Data.Merchant("EOBD", Data.AstroIban(Data.NewId()));
-            int first = Data.Transaction(merchant, 40m), second = Data.Transaction(merchant, 60m, reason: "Second sale");
+            int first = Data.Transaction(merchant, 40m), second = Data.Transaction(merchant, 18.20m, reason: "Second sale");
             string mapToTrans = first + "," + second;
             Db.Execute("insert into SO_History (MerchantID, MerchantSOID, IBAN, SOType, TotalAmount, TotalFee, TotalCommission, MapToTrans, TotalNbrOfRecords, SOUniqueNumber, IsExecuted, DateCreated) values (@p0, 1, 'x', 'EOBD', 98, 0, 2, @p1, 2, @p2, 1, @p3)",
                 merchant, mapToTrans, "SO" + merchant, DateTime.Now.ToString("yyyyMMddHHmmssfff"));
@@ -31,6 +33,8 @@ namespace elriDor.Tests
             string xls = Encoding.UTF8.GetString(mail.Attachment("SO" + merchant + "_Report_Merchant " + merchant + ".xls"));
             Assert.Contains(">" + first + "<", xls);
             Assert.Contains("Second sale", xls);
+            var rows = XDocument.Parse(xls).Descendants(Sheet + "Row").Select(r => r.Elements(Sheet + "Cell").Select(c => c.Value).ToList()).ToList();
+            Assert.Equal("18.20", rows.Single(r => r.Contains(second.ToString()))[rows[0].IndexOf("NetAmount")]);
         }
 
         [Fact]
