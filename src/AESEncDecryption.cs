@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -8,12 +9,12 @@ namespace elriDor
     /// <summary>
     /// AES (CBC, PKCS7) over Base64 text. The AES key is the SHA-256 of the caller's key text and
     /// the IV is fixed, so the same text and key always give the same cipher text: WALLETS.number
-    /// is looked up by the encrypted IBAN. An empty key stands for DefaultKey, the key that the
-    /// other call sites pass for the same values. Empty text gives empty text.
+    /// is looked up by the encrypted IBAN. An empty key stands for DefaultKey, the appSetting
+    /// accountAESKey that the other call sites pass for the same values. Empty text gives empty text.
     /// </summary>
     public class AESEncDecryption
     {
-        private const string DefaultKey = "AES_KEY_16_CHARS";
+        private static readonly string DefaultKey = ConfigurationManager.AppSettings["accountAESKey"];
 
         public string AesEncryptString(string plainText, string key)
         {

@@ -280,11 +280,10 @@ namespace elriDor
                                                                 if (noWallet != null && noWallet.Count > 0)
                                                                 {
                                                                     // The per-card groups are merged again on the
-                                                                    // standing-order keys, and only the first resulting
-                                                                    // group is kept. This gives a single wallet record
-                                                                    // whose Commission is the sum of the per-card
-                                                                    // discounts computed above.
-                                                                    SOPaymentRecord wallet = noWallet
+                                                                    // standing-order keys. This gives one wallet record
+                                                                    // per standing order whose Commission is the sum of
+                                                                    // the per-card discounts computed above.
+                                                                    List<SOPaymentRecord> wallet = noWallet
                                                                         .GroupBy(s => new { s.BeneficiaryAccount, s.BeneficiaryName, s.Currency, s.Country, s.DebitAccountNumber, s.PurposeOfPaymentCode, s.ExecutionDateOfPayment, s.MerchantID, s.SOID, s.LastSOExecutionDate, s.SOMinAmount_LimitDays, s.isStaticCommission, s.isWalletSO, s.isPrepaid })
                                                                       .Select(s => new SOPaymentRecord
                                                                       {
@@ -309,13 +308,13 @@ namespace elriDor
                                                                           SOMinAmount_LimitDays = s.First().SOMinAmount_LimitDays,
                                                                           SOType = "EOW",
                                                                           fee = s.Sum(p => p.fee),
-                                                                      }).First();
+                                                                      }).ToList();
 
-                                                                    // The raw wallet rows are replaced by the one merged
-                                                                    // row, so wallet money is not counted twice in the
+                                                                    // The raw wallet rows are replaced by the merged
+                                                                    // rows, so wallet money is not counted twice in the
                                                                     // final grouping.
                                                                     merchantPaymentsRecords_.RemoveAll(p => p.TranType.ToUpper().Equals("WALLETTOPHILOSHOPIC"));
-                                                                    merchantPaymentsRecords_.Add(wallet);
+                                                                    merchantPaymentsRecords_.AddRange(wallet);
                                                                 }
 
                                                                 // Final grouping produces one payout per standing
@@ -324,7 +323,7 @@ namespace elriDor
                                                                 // - commission - fee + tips is the net that is paid.
                                                                 List<SOPaymentRecord> groupedRecords = merchantPaymentsRecords_
                                                                 .GroupBy(p => new { p.BeneficiaryAccount, p.BeneficiaryName, p.Currency, p.Country, p.DebitAccountNumber, p.PurposeOfPaymentCode, p.ExecutionDateOfPayment, p.MerchantID, p.SOID, p.LastSOExecutionDate, p.SOMinAmount_LimitDays, p.isStaticCommission, p.isWalletSO, p.isPrepaid })
-                                                              .Select(pr => new SOPaymentRecord
+                                                              .Select((pr, n) => new SOPaymentRecord
                                                               {
                                                                   SOID = pr.First().SOID,
                                                                   MerchantID = pr.First().MerchantID,
@@ -338,7 +337,7 @@ namespace elriDor
                                                                   isStaticCommission = pr.First().isStaticCommission,
                                                                   Amount = (pr.Sum(p => decimal.Parse(p.Amount) - p.Tips)).ToString(),
                                                                   Tips = pr.Sum(p => p.Tips),
-                                                                  TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.ToString("HHmmssfff"),
+                                                                  TransactionUniqueNumber = pr.First().MerchantID + DateTime.Now.AddMilliseconds(n).ToString("HHmmssfff"),
                                                                   ReceiverPhone = pr.First().ReceiverPhone,
                                                                   Commission = pr.First().isStaticCommission ? pr.Sum(p => p.Commission) : (pr.First().Commission == 0 ? 0 : pr.Sum(p => Math.Max(Math.Round((decimal.Parse(p.Amount) - p.Tips) * ((p.CommissionLimit == 0 ? p.Commission : (commissionCumulations[p.MerchantID.ToString()] > p.CommissionLimit ? 0 : p.Commission)) / 100), 2), 0.01M))),
                                                                   isWalletSO = pr.First().isWalletSO,
@@ -389,9 +388,17 @@ namespace elriDor
                                                                         // the next record.
                                                                         for (int i = 0; i < groupedRecords.Count; i++)
                                                                         {
+                                                                            // These are reset for each record, so an earlier
+                                                                            // record's error or success text is not logged
+                                                                            // against this one.
+                                                                            so_ = null;
+                                                                            errorFound = false;
+                                                                            errorMsgFound = "";
+                                                                            successSOInfo = "";
+
                                                                             // The platform's own account number is stored
                                                                             // encrypted and is decrypted before comparison.
-                                                                            string decIXRIRIOAccountNumber = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, "AES_KEY_16_CHARS");
+                                                                            string decIXRIRIOAccountNumber = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, Global.getInstance("EOW").accountAESKey);
 
                                                                             // Only the last 10 characters of each account are
                                                                             // compared. A payout whose beneficiary is the
@@ -401,14 +408,14 @@ namespace elriDor
                                                                             if (!decIXRIRIOAccountNumber.Substring(decIXRIRIOAccountNumber.Length - 10).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                             {
                                                                                 // The lookup returns a comma-separated "BIC,bank
-                                                                                // name,charging option". All three fields are read,
-                                                                                // so a result with fewer than three fields throws
-                                                                                // IndexOutOfRangeException.
+                                                                                // name,charging option". A result with fewer than
+                                                                                // three fields, such as "error", counts as an empty
+                                                                                // BIC.
                                                                                 string loadBICBNameStatusCharging = Global.getInstance("").getBICFromIBAN(groupedRecords[i].BeneficiaryAccount, groupedRecords[i].Amount);
                                                                                 if (!string.IsNullOrEmpty(loadBICBNameStatusCharging))
                                                                                 {
                                                                                     string[] bicBankNamebalStutsCharge = loadBICBNameStatusCharging.Split(new[] { "," }, StringSplitOptions.None);
-                                                                                    if (!string.IsNullOrEmpty(bicBankNamebalStutsCharge[0]) && !string.IsNullOrEmpty(bicBankNamebalStutsCharge[1]))
+                                                                                    if (bicBankNamebalStutsCharge.Length > 2 && !string.IsNullOrEmpty(bicBankNamebalStutsCharge[0]) && !string.IsNullOrEmpty(bicBankNamebalStutsCharge[1]))
                                                                                     {
 
                                                                                         groupedRecords[i].BankBIC = bicBankNamebalStutsCharge[0];
@@ -425,14 +432,6 @@ namespace elriDor
                                                                                             && (DateTime.Now.Hour <= int.Parse(Global.getInstance("EOW").ExtTrsfTime))
                                                                                             && Global.getInstance("EOW").IsBusinessDay(DateTime.Now)))
                                                                                         {
-                                                                                            // These are reset for each record, so an earlier
-                                                                                            // record's error or success text is not logged
-                                                                                            // against this one.
-                                                                                            so_ = null;
-                                                                                            errorFound = false;
-                                                                                            errorMsgFound = "";
-                                                                                            successSOInfo = "";
-
                                                                                             // Source transactions are matched on merchant, SO
                                                                                             // and account. The account comparison ignores case
                                                                                             // and surrounding spaces.
@@ -859,8 +858,8 @@ namespace elriDor
             finally
             {
                 // This re-enables the timer even if logging in the catch block throws, so the
-                // service never stops ticking.
-                EOWTimer.Enabled = true;
+                // service never stops ticking until it is stopped.
+                EOWTimer.Enabled = !isStopped;
             }
         }
     }

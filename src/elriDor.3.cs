@@ -311,12 +311,11 @@ namespace elriDor
                                                     if (prepaidRecords != null && prepaidRecords.Count > 0)
                                                     {
                                                         // This collapses the per-card, per-day prepaid
-                                                        // groups into a single record, and only the first
-                                                        // resulting group is kept. The RemoveAll below then
-                                                        // drops every wallet-to-shop row, so from here on
-                                                        // merchantTransactions holds this one merged record
-                                                        // in place of all of them.
-                                                        SOPaymentRecord prepaidTransacMergedToMerchant =
+                                                        // groups into one record per standing order. The
+                                                        // RemoveAll below then drops every wallet-to-shop
+                                                        // row, so from here on merchantTransactions holds
+                                                        // these merged records in place of all of them.
+                                                        List<SOPaymentRecord> prepaidTransacMergedToMerchant =
                                                             prepaidRecords.GroupBy(s => new
                                                             {
                     
@@ -360,12 +359,12 @@ namespace elriDor
                                                                     s.First().SOMinAmount_LimitDays,
                                                                 SOType = "EOBD",
                                                                 fee = s.Sum(p => p.fee)
-                                                            }).First();
+                                                            }).ToList();
                                                         //Remove entries with tranType=WalletToPhiloShopic
                                                         //and add the new prepaidTransacMergedToMerchant
                                                         merchantTransactions.RemoveAll(p =>
                                                             p.TranType.ToUpper().Equals("WALLETTOPHILOSHOPIC"));
-                                                        merchantTransactions.Add(prepaidTransacMergedToMerchant);
+                                                        merchantTransactions.AddRange(prepaidTransacMergedToMerchant);
                                             
                                                     }
 
@@ -409,7 +408,7 @@ namespace elriDor
                                                                 pr.isWalletSO,
                                                                 pr.isPrepaid
                                                             })
-                                                            .Select(pr => new SOPaymentRecord()
+                                                            .Select((pr, n) => new SOPaymentRecord()
                                                             {
                                                                 SOID = pr.First().SOID,
                                                                 MerchantID = pr.First().MerchantID,
@@ -426,7 +425,7 @@ namespace elriDor
                                                                     .ToString(),
                                                                 Tips = pr.Sum(p => p.Tips),
                                                                 TransactionUniqueNumber = pr.First().MerchantID +
-                                                                    DateTime.Now.ToString("HHmmssfff"),
+                                                                    DateTime.Now.AddMilliseconds(n).ToString("HHmmssfff"),
                                                                 ReceiverPhone = pr.First().ReceiverPhone,
                                                                 Commission = pr.First().isStaticCommission == true 
                                                                     ? pr.Sum(p => p.Commission) : (pr.First().Commission) == 0 
@@ -488,6 +487,12 @@ namespace elriDor
 
                                                                 for (i = 0; i < groupedRecords.Count; i++)
                                                                 {
+                                                                    // Per-record state is reset, so a failure message
+                                                                    // never carries over to the next standing order.
+                                                                    firstStandingOrder = null;
+                                                                    isFirstStandingOrderCaught = false;
+                                                                    firstStandingOrderErrorMessage = "";
+                                                                    SuccessInfoMessage = "";
                                                                     //GET BIC
                                                                     string bicAndName = Global.getInstance("")
                                                                         .getBICFromIBAN(groupedRecords[i].BeneficiaryAccount,
@@ -496,11 +501,10 @@ namespace elriDor
                                                                     {
                                                                         // The BIC lookup result must hold at least three
                                                                         // comma-separated fields: BIC, bank name and
-                                                                        // charging option. With fewer, the index access
-                                                                        // throws and the catch ends the whole pass, not just
-                                                                        // this record.
+                                                                        // charging option. With fewer, such as "error", the
+                                                                        // record counts as having an empty BIC.
                                                                         string[] arrBICNameCharging = bicAndName.Split(new string[] { "," }, StringSplitOptions.None);
-                                                                        if (!string.IsNullOrEmpty(arrBICNameCharging[0]) && !string.IsNullOrEmpty(arrBICNameCharging[1]))
+                                                                        if (arrBICNameCharging.Length > 2 && !string.IsNullOrEmpty(arrBICNameCharging[0]) && !string.IsNullOrEmpty(arrBICNameCharging[1]))
                                                                         {
                                                                             groupedRecords[i].BankBIC = arrBICNameCharging[0];
                                                                             groupedRecords[i].BeneficiaryBank = arrBICNameCharging[0];
@@ -525,12 +529,6 @@ namespace elriDor
                                                                                 isEOBDTran = true;
                                                                                 if (isIBT || (isETb && isReconciliationTime && isBusinessDay))
                                                                                 {
-                                                                                    // Per-record state is reset, so a failure message
-                                                                                    // never carries over to the next standing order.
-                                                                                    firstStandingOrder = null;
-                                                                                    isFirstStandingOrderCaught = false;
-                                                                                    firstStandingOrderErrorMessage = "";
-                                                                                    SuccessInfoMessage = "";
                                                                                     // A record maps back to the original rows by
                                                                                     // merchant, SOID and a trimmed, case-insensitive
                                                                                     // IBAN.
@@ -681,7 +679,7 @@ namespace elriDor
                                                                                                     encDec.AesEncryptString(
                                                                                                         groupedRecords[i]
                                                                                                             .BeneficiaryAccount,
-                                                                                                        "AES_KEY_16_CHARS"));
+                                                                                                        Global.getInstance("true").accountAESKey));
                                                                                         // A wallet with MaxBalanceAmount 0 is treated the
                                                                                         // same as no wallet found.
                                                                                         if (walletDetails != null &&
@@ -920,7 +918,7 @@ namespace elriDor
                                                                                             encDec.AesDecryptString(
                                                                                                 Global.getInstance("true")
                                                                                                     .IXRIRIOAccountNo,
-                                                                                                "AES_KEY_16_CHARS");
+                                                                                                Global.getInstance("true").accountAESKey);
                                                                                         // The last 10 characters of the service's own
                                                                                         // account are compared with the beneficiary's. A
                                                                                         // match means the payout would go back to the
@@ -1503,8 +1501,8 @@ namespace elriDor
             finally
             {
                 // The timer is re-enabled on every path, so the service keeps ticking after
-                // failures.
-                EOBDTimer.Enabled = true;
+                // failures until it is stopped.
+                EOBDTimer.Enabled = !isStopped;
             }
         }
 

@@ -484,7 +484,7 @@ namespace elriDor
             }
             finally
             {
-                RecTimer.Enabled = true;
+                RecTimer.Enabled = !isStopped;
             }
         }
     }

@@ -220,9 +220,8 @@ namespace elriDor
                                                         // transaction date, so wallet groups that share the
                                                         // payout identity add up into one record. Their
                                                         // per-group commissions are summed, not
-                                                        // recalculated. First() keeps a single resulting
-                                                        // record.
-                                                        SOPaymentRecord newCorpRecord = walletRecords
+                                                        // recalculated.
+                                                        List<SOPaymentRecord> newCorpRecord = walletRecords
                                                         .GroupBy(r => new
                                                         {
                                                             r.BeneficiaryAccount,
@@ -264,14 +263,14 @@ namespace elriDor
                                                             SOMinAmount_LimitDays = (r.First()).SOMinAmount_LimitDays,
                                                             SOType = "SCHEDULED",
                                                             fee = r.Sum(p => p.fee)
-                                                        }).First();
+                                                        }).ToList();
 
                                                         // The order matters. All wallet-type rows are
-                                                        // removed first and then the single combined record
-                                                        // is added, so wallet money appears exactly once in
+                                                        // removed first and then the combined records are
+                                                        // added, so wallet money appears exactly once in
                                                         // the grouping below.
                                                         listStandingOrderPOJOCombinisons.RemoveAll(p => p.TranType.ToUpper().Equals("WALLETTOPHILOSHOPIC"));
-                                                        listStandingOrderPOJOCombinisons.Add(newCorpRecord);
+                                                        listStandingOrderPOJOCombinisons.AddRange(newCorpRecord);
                                                     }
 
                                                     // This maps each merchant ID, as a string, to its
@@ -305,7 +304,7 @@ namespace elriDor
                                                                     pr.isWalletSO,
                                                                     pr.isPrepaid
                                                                 })
-                                                                .Select(pr => new SOPaymentRecord
+                                                                .Select((pr, n) => new SOPaymentRecord
                                                                 {
                                                                     SOID = (pr.First()).SOID,
                                                                     MerchantID = (pr.First()).MerchantID,
@@ -319,7 +318,7 @@ namespace elriDor
                                                                     isStaticCommission = (pr.First()).isStaticCommission,
                                                                     Amount = (pr.Sum(p => decimal.Parse(p.Amount) - p.Tips)).ToString(),
                                                                     Tips = (pr.Sum(p => p.Tips)),
-                                                                    TransactionUniqueNumber = ((pr.First()).MerchantID + DateTime.Now.ToString("HHmmssfff")),
+                                                                    TransactionUniqueNumber = ((pr.First()).MerchantID + DateTime.Now.AddMilliseconds(n).ToString("HHmmssfff")),
                                                                     ReceiverPhone = (pr.First()).ReceiverPhone,
                                                                     Commission = ((pr.First()).isStaticCommission ? pr.Sum(p => p.Commission) : ((pr.First()).Commission == 0 ? 0 : pr.Sum(p => Math.Max(Math.Round(((decimal.Parse(p.Amount) - p.Tips) * ((p.CommissionLimit == 0 ? p.Commission : (commissionCumulations[p.MerchantID.ToString()] > p.CommissionLimit ? (decimal.Zero) : p.Commission)) / 100)), 2), 0.01M)))),
                                                                     isWalletSO = (pr.First()).isWalletSO,
@@ -367,16 +366,23 @@ namespace elriDor
 
                                                                 for (i = 0; i < groupedRecords.Count; i++)
                                                                 {
+                                                                    // The per-record message state is reset here, so a
+                                                                    // message from the previous record is not reported
+                                                                    // against this one.
+                                                                    sOrder = null;
+                                                                    isExeptMsg = false;
+                                                                    exceptionMsg = "";
+                                                                    infoMsg = "";
+
                                                                     // The expected reply is
-                                                                    // "BIC,BankName,ChargingOption". The third part is
-                                                                    // read without a length check, so a reply with fewer
-                                                                    // than three parts throws and stops the remaining
-                                                                    // records in the catch.
+                                                                    // "BIC,BankName,ChargingOption". A reply with fewer
+                                                                    // than three parts, such as "error", counts as an
+                                                                    // empty BIC.
                                                                     string bicbanknamepair = Global.getInstance("").getBICFromIBAN(groupedRecords[i].BeneficiaryAccount, groupedRecords[i].Amount);
                                                                     if (!string.IsNullOrEmpty(bicbanknamepair))
                                                                     {
                                                                         string[] values = bicbanknamepair.Split(new string[] { "," }, StringSplitOptions.None);
-                                                                        if (!string.IsNullOrEmpty(values[0]) && !string.IsNullOrEmpty(values[1]))
+                                                                        if (values.Length > 2 && !string.IsNullOrEmpty(values[0]) && !string.IsNullOrEmpty(values[1]))
                                                                         {
                                                                             groupedRecords[i].BankBIC = values[0];
                                                                             groupedRecords[i].BeneficiaryBank = values[0];
@@ -396,14 +402,6 @@ namespace elriDor
 
                                                                             if ((insideATBbankAccount) || (outsideATBbankAccount && pastExtTrsfTime && isBusinessDay))
                                                                             {
-                                                                                // The per-record message state is reset here, so a
-                                                                                // message from the previous record is not reported
-                                                                                // against this one.
-                                                                                sOrder = null;
-                                                                                isExeptMsg = false;
-                                                                                exceptionMsg = "";
-                                                                                infoMsg = "";
-
                                                                                 // The delegate reads groupedRecords[i] when it is
                                                                                 // called. It is safe because FindAll runs it
                                                                                 // immediately, while i still points at this record.
@@ -490,7 +488,7 @@ namespace elriDor
                                                                                     // The two accounts are compared only by their last
                                                                                     // 10 characters. An account shorter than 10
                                                                                     // characters makes Substring throw.
-                                                                                    string decCorpAccount = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "AES_KEY_16_CHARS");
+                                                                                    string decCorpAccount = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, Global.getInstance("Scheduled").accountAESKey);
                                                                                     if (!decCorpAccount.Substring(decCorpAccount.Length - 10).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                                     {
                                                                                         // The bank is called only when the beneficiary is
@@ -673,7 +671,7 @@ namespace elriDor
                                                                         else
                                                                         {
                                                                             isALLEXECUTED = false;
-                                                                            isExeptMsg = false;
+                                                                            isExeptMsg = true;
                                                                             exceptionMsg = "BIC empty or Name empty";
                                                                             CDBError++;
                                                                         }
@@ -681,7 +679,7 @@ namespace elriDor
                                                                     else
                                                                     {
                                                                         isALLEXECUTED = false;
-                                                                        isExeptMsg = false;
+                                                                        isExeptMsg = true;
                                                                         exceptionMsg = "BIC empty or Name empty ";
                                                                         CDBError++;
                                                                     }
@@ -836,8 +834,8 @@ namespace elriDor
             finally
             {
                 // This runs on every path, so the timer stays armed even if the catch block throws
-                // while logging.
-                this.ScheduledTimer.Enabled = true;
+                // while logging, and stays off once the service is stopped.
+                this.ScheduledTimer.Enabled = !isStopped;
             }
         }
     }

@@ -120,7 +120,9 @@ namespace elriDor
                                     ||
                                    ((currentEOM.Hour == DateTime.ParseExact(SOExecConfig.EOMTime, "HHmm", null).AddHours(-1).Hour) && (compareDate.Subtract(currentEOM).TotalMinutes <= (10))))
                                 {
-                                    EOMTimer.Interval = 60000; // 1 minutes
+                                    // One minute, counted to the start of the next minute, so
+                                    // the time a tick takes never carries the next one past a minute.
+                                    EOMTimer.Interval = 60000 - currentEOM.Second * 1000 - currentEOM.Millisecond; // 1 minutes
                                 }
                                 // The report only runs when the clock minute equals EOMTime
                                 // exactly, which is why the one-minute interval above is needed; a
@@ -149,10 +151,9 @@ namespace elriDor
                                         {
                                             string[] bic_sysPartSplited = bic_sysPart.Split(new string[] { "," }, StringSplitOptions.None);
 
-                                            // A result with no comma has only one element, so
-                                            // reading index 1 throws and the catch aborts the
-                                            // remaining merchants for this tick.
-                                            if (!string.IsNullOrEmpty(bic_sysPartSplited[0]) && !string.IsNullOrEmpty(bic_sysPartSplited[1]))
+                                            // A result with no comma, such as "error", is
+                                            // handled as an empty BIC for this merchant only.
+                                            if (bic_sysPartSplited.Length > 1 && !string.IsNullOrEmpty(bic_sysPartSplited[0]) && !string.IsNullOrEmpty(bic_sysPartSplited[1]))
                                             {
 
                                                 string sysFees = bic_sysPartSplited[1];
@@ -253,8 +254,8 @@ namespace elriDor
             finally
             {
                 // Re-enabling here keeps the timer running after an exception thrown before any
-                // branch could re-enable it.
-                EOMTimer.Enabled = true;
+                // branch could re-enable it; a stopped service leaves it off.
+                EOMTimer.Enabled = !isStopped;
             }
         }
 
@@ -312,7 +313,7 @@ namespace elriDor
                                         if (!string.IsNullOrEmpty(bic_sysPart))
                                         {
                                             string[] bic_sysPartSplited = bic_sysPart.Split(new string[] { "," }, StringSplitOptions.None);
-                                            if (!string.IsNullOrEmpty(bic_sysPartSplited[0]) && !string.IsNullOrEmpty(bic_sysPartSplited[1]))
+                                            if (bic_sysPartSplited.Length > 1 && !string.IsNullOrEmpty(bic_sysPartSplited[0]) && !string.IsNullOrEmpty(bic_sysPartSplited[1]))
                                             {
 
                                                 string sysFees = bic_sysPartSplited[1];
@@ -412,7 +413,7 @@ namespace elriDor
             }
             finally
             {
-                EODTimer.Enabled = true;
+                EODTimer.Enabled = !isStopped;
             }
         }
 
@@ -439,6 +440,7 @@ namespace elriDor
                 EOWTimer.Enabled = true;
                 ScheduledTimer.Enabled = true;
                 EOMTimer.Enabled = true;
+                isStopped = false;
             }
             catch (Exception ex)
             {
@@ -463,6 +465,8 @@ namespace elriDor
             Global.getInstance("EOM").Log("STOP", "EOMSTOP", "EOMTicks = " + EOMTimerTick, DateTime.Now);
             Global.getInstance("EOD").Log("STOP", "EODSTOP", "EODTicks = " + EODTimerTick, DateTime.Now);
 
+            // A tick still running sees this in its finally block and leaves its timer off.
+            isStopped = true;
             EODTimer.Enabled = false;
             EOBDTimer.Enabled = false;
             RTTimer.Enabled = false;

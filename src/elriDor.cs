@@ -24,6 +24,7 @@ namespace elriDor
         private System.Timers.Timer EOMTimer;
         public int EODTimerTick = 0;
         private System.Timers.Timer EODTimer;
+        private bool isStopped = false;
         private System.ComponentModel.IContainer components = null;
 
         /// <summary>

@@ -115,6 +115,18 @@ namespace elriDor.Tests
         }
 
         [Fact]
+        public void WalletSalesOfTwoMerchantsAreBothPaid()
+        {
+            int first = Data.Merchant("EOBD", Data.AstroIban(Data.NewId())), second = Data.Merchant("EOBD", Data.AstroIban(Data.NewId()));
+            int firstSale = Data.Transaction(first, 40m, "WalletToPhiloShopic"), secondSale = Data.Transaction(second, 60m, "WalletToPhiloShopic");
+
+            Run();
+
+            Assert.Equal(1, Data.Flag(firstSale));
+            Assert.Equal(1, Data.Flag(secondSale));
+        }
+
+        [Fact]
         public void RefusedSubmissionFlagsFiveAndNotifiesTheBackOffice()
         {
             int merchant = Data.Merchant("EOBD", Data.AstroIban(Data.NewId()), commission: 0);

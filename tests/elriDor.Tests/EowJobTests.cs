@@ -32,6 +32,18 @@ namespace elriDor.Tests
         }
 
         [Fact]
+        public void WalletSalesOfTwoMerchantsAreBothPaid()
+        {
+            int first = Data.Merchant("EOW", Data.AstroIban(Data.NewId())), second = Data.Merchant("EOW", Data.AstroIban(Data.NewId()));
+            int firstSale = Data.Transaction(first, 40m, "WalletToPhiloShopic"), secondSale = Data.Transaction(second, 60m, "WalletToPhiloShopic");
+
+            fixture.Service.EOWWorkProcess(null, null);
+
+            Assert.Equal(1, Data.Flag(firstSale));
+            Assert.Equal(1, Data.Flag(secondSale));
+        }
+
+        [Fact]
         public void PayoutToThePlatformsOwnAccountIsRefused()
         {
             int merchant = Data.Merchant("EOW", "GB38ASTR00000099887766");
