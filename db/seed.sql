@@ -30,7 +30,7 @@ INSERT INTO Utilities (utilityKey, utilityValue, isProduction) VALUES
 ('grant_type', 'password', 0), ('grant_type', 'password', 1),
 ('scope', 'payments', 0), ('scope', 'payments', 1),
 ('username', 'elridor', 0), ('username', 'elridor', 1),
-('password', 'elridor-pass', 0), ('password', 'elridor-pass', 1),
+('password', 'elridor&pass', 0), ('password', 'elridor&pass', 1),
 ('POSTToken', '/oauth2/token', 0), ('POSTToken', '/oauth2/token', 1),
 ('POSTInitiatePayment', '/payments', 0), ('POSTInitiatePayment', '/payments', 1),
 ('POSTSubmitPayment', '/payments/PaymentID/submit', 0), ('POSTSubmitPayment', '/payments/PaymentID/submit', 1),

@@ -41,7 +41,7 @@ namespace elriDor
                 int y = cmd.ExecuteNonQuery();
                 con.Close();
                 if (y != 1)
-                    while (logTextFile(eventName, eventType, description, date)) { };
+                    logTextFile(eventName, eventType, description, date);
 
 
 
@@ -49,7 +49,7 @@ namespace elriDor
             catch (Exception ex)
             {
                 logTextFile("ERROR", "Exception in LogService Function", ex.Message, DateTime.Now);
-                while (logTextFile(eventName, eventType, description, date)) { };
+                logTextFile(eventName, eventType, description, date);
             }
             finally
             {

@@ -387,7 +387,6 @@ namespace elriDor
                 else
                 {
                     response = new Dictionary<string, decimal>();
-                    response.Add("1", 2);
                 }
                 con.Close();
 

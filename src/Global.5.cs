@@ -104,7 +104,7 @@ namespace elriDor
                         XSOPaymentDTO = pushedValues;
                         ListDynamicSOPaymentDetails.Add(DynamicRecSOPaymentDetails);
                     }
-                    catch (Exception ex) { string MessagetoBeLogged = ex.Message; }
+                    catch (Exception ex) { string MessagetoBeLogged = ex.Message; Log("getSOPaymentDetails", "ERROR", "Exception message : " + MessagetoBeLogged, DateTime.Now); }
                 }
 
 
@@ -118,7 +118,7 @@ namespace elriDor
                     // Only the first row is read for the merchant and logo; every row is kept in
                     // pushedValues but later rows never affect the image. If the procedure
                     // returned no rows, DynamicRecSOPaymentDetails is null here and the catch
-                    // below swallows it, leaving MailImagePath empty.
+                    // below logs it, leaving MailImagePath empty.
                     string MerchantIDvalue = DynamicRecSOPaymentDetails.pushedValues[0][MerchantIDInd];
                     MerchantID = Convert.ToInt32(MerchantIDvalue);
 
@@ -151,7 +151,7 @@ namespace elriDor
                     MailImagePath = ImagePath + "\\MerchantID" + MerchantIDvalue + ".jpeg";
 
                 }
-                catch (Exception ex) { string MessagetoBeLogged = ex.Message; }
+                catch (Exception ex) { string MessagetoBeLogged = ex.Message; Log("getSOPaymentDetails", "ERROR", "Exception message : " + MessagetoBeLogged, DateTime.Now); }
 
                 // With no rows, ListDynamicSOPaymentDetails is still null, so this throws and the
                 // outer catch logs it and returns null instead of a list.
@@ -274,15 +274,16 @@ namespace elriDor
             catch (Exception oEx)
             {
                 Log("GetActiveSASToken", "ERROR", "Exception message : " + oEx.Message, DateTime.Now);
+                oConn.Close();
                 return null;
             }
         }
 
         private Image ClipToCircle(Image srcImage, PointF center, float radius, Color backGround)
         {
-            // Keeps the source size and pixel format, so the circle sits on a canvas the same size
-            // as the logo.
-            Image retImage = new Bitmap(srcImage.Width, srcImage.Height, srcImage.PixelFormat);
+            // Keeps the source size, so the circle sits on a canvas the same size as the logo. The
+            // canvas is 32-bit ARGB, as Graphics cannot draw on an indexed (palette) format.
+            Image retImage = new Bitmap(srcImage.Width, srcImage.Height);
 
             using (Graphics g = Graphics.FromImage(retImage))
             {

@@ -503,6 +503,7 @@ namespace elriDor
                     else
                     {
                         cantReconcile = true;
+                        reader.Close();
                     }
 
                     if (!cantReconcile)
@@ -783,10 +784,9 @@ namespace elriDor
                 // The cached item is read but never used. Every known key is reloaded from the
                 // database on each call.
                 cachedata = cache.GetCacheItem(CacheKey);
-                // cacheEnd is the default DateTimeOffset, and AddDays returns a new value that is
-                // discarded here. The Set call therefore receives that default value.
-                DateTimeOffset cacheEnd = new DateTimeOffset();
-                cacheEnd.AddDays(30);
+                // Each entry is kept for 30 days from now.
+                DateTimeOffset cacheEnd = DateTimeOffset.Now;
+                cacheEnd = cacheEnd.AddDays(30);
                 switch (CacheKey)
                 {
                     case "defaults":
@@ -820,8 +820,9 @@ namespace elriDor
             }
             catch (Exception ex)
             {
-                // Any failure yields null, and the message is not logged.
+                // Any failure is logged and yields null.
                 string exception = ex.Message;
+                Log("GetDataFromCache", "ERROR", "Exception message : " + exception, DateTime.Now);
                 return null;
             }
         }

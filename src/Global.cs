@@ -222,6 +222,7 @@ namespace elriDor
                 // The response is always decoded as UTF-8, whatever charset the server declares.
                 var respStreamReader = new StreamReader(response2.GetResponseStream(), System.Text.Encoding.GetEncoding("UTF-8"));
                 string retString = respStreamReader.ReadToEnd();
+                respStreamReader.Close();
 
                 if (!string.IsNullOrEmpty(apiDBNbr) && !apiDBNbr.Equals("0") && !apiDBNbr.Equals("error"))
                     updateAPIRequestResponse(retString, Int32.Parse(apiDBNbr), response2.StatusCode.ToString());
@@ -245,6 +246,7 @@ namespace elriDor
                 {
                     var respStreamReader = new StreamReader(errorResponse.GetResponseStream(), System.Text.Encoding.GetEncoding("UTF-8"));
                     retString = respStreamReader.ReadToEnd();
+                    respStreamReader.Close();
                 }
                 if (!string.IsNullOrEmpty(apiDBNbr) && !apiDBNbr.Equals("0") && !apiDBNbr.Equals("error"))
                     updateAPIRequestResponse(retString, Int32.Parse(apiDBNbr), errorResponse == null ? "" : errorResponse.StatusCode.ToString());
@@ -530,8 +532,8 @@ namespace elriDor
 
 
         /// <summary>
-        /// Joins the pairs as key=value separated by '&amp;'; for example {a:1, b:2} gives
-        /// "a=1&amp;b=2". The last Substring drops the trailing '&amp;'. With an empty dictionary
+        /// Joins the pairs as key=value separated by '&amp;', each value URL-encoded; for example
+        /// {a:1, b:"x&amp;y"} gives "a=1&amp;b=x%26y". The last Substring drops the trailing '&amp;'. With an empty dictionary
         /// the output is "", and Substring(0, -1) throws ArgumentOutOfRangeException.
         /// </summary>
         public string convertBodyToString(Dictionary<string, string> body)
@@ -540,7 +542,7 @@ namespace elriDor
 
             foreach (KeyValuePair<string, string> pair in body)
             {
-                output += pair.Key + "=" + pair.Value + "&";
+                output += pair.Key + "=" + WebUtility.UrlEncode(pair.Value) + "&";
             }
 
             return output.Substring(0, output.Length - 1);
@@ -589,7 +591,8 @@ namespace elriDor
                 command.Parameters.AddWithValue("@methodType", string.IsNullOrEmpty(APIrequest.methodType) ? "" : APIrequest.methodType);
                 command.Parameters.AddWithValue("@URL", string.IsNullOrEmpty(APIrequest.URL) ? "" : APIrequest.URL);
                 command.Parameters.AddWithValue("@contentType", string.IsNullOrEmpty(APIrequest.contentType) ? "" : APIrequest.contentType);
-                command.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : APIrequest.body);
+                // The token request's client secret and password are not stored.
+                command.Parameters.AddWithValue("@body", string.IsNullOrEmpty(APIrequest.body) ? "" : System.Text.RegularExpressions.Regex.Replace(APIrequest.body, "(client_secret|password)=[^&]*", "$1=***"));
                 command.Parameters.AddWithValue("@headers", string.IsNullOrEmpty(serializeToJSON(APIrequest.headers)) ? "" : serializeToJSON(APIrequest.headers));
                 command.Parameters.AddWithValue("@response", string.IsNullOrEmpty(APIrequest.response) ? "" : APIrequest.response);
                 command.Parameters.AddWithValue("@requireAuthorization", APIrequest.requireAuthorization);

@@ -12,7 +12,7 @@ using System.Text.Json.Nodes;
 int port = args.Length > 0 ? int.Parse(args[0]) : 18081;
 string Setting(string name, string fallback) => Environment.GetEnvironmentVariable(name) is string v && v.Length > 0 ? v : fallback;
 string clientId = Setting("BANKAPI_CLIENT_ID", "elridor-client"), clientSecret = Setting("BANKAPI_CLIENT_SECRET", "elridor-secret");
-string user = Setting("BANKAPI_USERNAME", "elridor"), userPassword = Setting("BANKAPI_PASSWORD", "elridor-pass");
+string user = Setting("BANKAPI_USERNAME", "elridor"), userPassword = Setting("BANKAPI_PASSWORD", "elridor&pass");
 const string Otp = "1234";
 decimal balance = decimal.Parse(Setting("BANKAPI_BALANCE", "1000000"), System.Globalization.CultureInfo.InvariantCulture);
 var tokens = new ConcurrentDictionary<string, DateTime>();
@@ -88,9 +88,8 @@ JsonObject History(JsonObject payment, string status)
 
 app.MapPost("/oauth2/token", async (HttpRequest request) =>
 {
-    var form = (await new StreamReader(request.Body).ReadToEndAsync()).Split('&')
-        .Select(p => p.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
-    string Field(string name) => form.TryGetValue(name, out string v) ? v : null;
+    var form = await request.ReadFormAsync();
+    string Field(string name) => form.TryGetValue(name, out var v) ? v.ToString() : null;
     if (Field("client_id") != clientId || Field("client_secret") != clientSecret || Field("username") != user || Field("password") != userPassword)
         return Error(401, "401", "Invalid client or user credentials");
     string token = Guid.NewGuid().ToString("N");

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using elriDor.Model;
 using Xunit;
 
@@ -33,6 +34,12 @@ namespace elriDor.Tests
             rt.APIToken = null;
             Assert.Equal(token.access_token, rt.getExistingToken().access_token);
             Assert.Equal(1, Db.Count("select count(*) from ExPay_API_Tokens"));
+
+            // The request is logged without the client secret and the password.
+            string body = (string)Db.Scalar("select body from ExPay_API_Requests where id = (select max(id) from ExPay_API_Requests where body like '%grant_type=%')");
+            Assert.Contains("client_secret=***", body);
+            Assert.Contains("password=***", body);
+            Assert.DoesNotContain(WebUtility.UrlEncode(rt.password), body);
         }
 
         [Fact]

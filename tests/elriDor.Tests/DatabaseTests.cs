@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using elriDor.Model;
 using Xunit;
 
@@ -40,6 +41,21 @@ namespace elriDor.Tests
             string file = Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath), "SOExec_Logs", DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), DateTime.Now.ToString("dd"), DateTime.Now.ToString("dd") + ".txt");
             Assert.Contains("eventName : TEST, eventType : CHECK, description : \"" + text + "\"", File.ReadAllText(file));
             Assert.Equal(0, Db.Count("select count(*) from SOExec_Logs where description = @p0", text));
+
+            // When the text file cannot be written either, Log gives up on it instead of retrying forever.
+            File.Move(file, file + ".moved");
+            Directory.CreateDirectory(file);
+            try
+            {
+                rec.LogConString = "Data Source=localhost,1;User ID=x;Password=x;Connect Timeout=2";
+                Assert.True(Task.Run(() => rec.Log("TEST", "CHECK", text, DateTime.Now)).Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                rec.LogConString = connection;
+                Directory.Delete(file);
+                File.Move(file + ".moved", file);
+            }
         }
 
         [Fact]
