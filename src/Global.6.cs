@@ -160,11 +160,10 @@ namespace elriDor
                                         }
 
                                     }
-                                    // The first hidden mandatory customized field with a positive
-                                    // DefaultColumnID ends this loop through the break. Customized
-                                    // fields after it are not collected as mandatory or
-                                    // end-of-report. GenerateNReports 2 asks the report engine for
-                                    // a second report.
+                                    // A hidden mandatory customized field with a positive
+                                    // DefaultColumnID is recorded as hidden, and the customized
+                                    // fields after it are still collected. GenerateNReports 2 asks
+                                    // the report engine for a second report.
                                     if (Convert.ToBoolean(default1.hideFromReport))
                                     {
                                         if (default1.DefaultColumnID > 0)
@@ -174,7 +173,6 @@ namespace elriDor
                                             hideFromReports.Add(hideFromReport);
                                             SOPaymentDetails[0].hideFromReportDoubleChecked = true;
                                             SOPaymentDetails[0].GenerateNReports = 2;
-                                            break;
                                         }
                                     }
                                 }
@@ -201,8 +199,7 @@ namespace elriDor
                                             SOPaymentDetails[0].expressions = expressions;
                                         }
                                     }
-                                    // The end-of-report branch records hidden columns the same way
-                                    // but does not break, so the loop goes on.
+                                    // The end-of-report branch records hidden columns the same way.
                                     if (Convert.ToBoolean(default1.hideFromReport))
                                     {
                                         if (default1.DefaultColumnID > 0)
@@ -563,11 +560,12 @@ namespace elriDor
                                                 }
                                                 break;
                                             }
-                                            else
+                                            else if (!defaults.EndOfReport)
                                             {
 
                                                 // Optional defaults use up row slots in the same
-                                                // order as the column pass. Once perReportCounter
+                                                // order as the column pass, which gives optional
+                                                // end-of-report defaults no column. Once perReportCounter
                                                 // passes indexCounter, the rest are skipped.
                                                 perReportCounter++;
                                                 if (!(perReportCounter > indexCounter))
@@ -628,9 +626,9 @@ namespace elriDor
                                             if (cus.columnValue.ToLower() == SOPaymentDetails[0].names[indx].ToLower())
                                             {
                                                 // A non-mandatory customized field only uses a slot
-                                                // while slots are left. Mandatory ones always go
-                                                // through.
-                                                if (Convert.ToBoolean(cus.isMandatory) || (indexCounter >= perReportCounter))
+                                                // while slots are left, and none if it is
+                                                // end-of-report. Mandatory ones always go through.
+                                                if (Convert.ToBoolean(cus.isMandatory) || (indexCounter >= perReportCounter && !Convert.ToBoolean(cus.EndOfReport)))
                                                 {
                                                     if (!Convert.ToBoolean(cus.isMandatory))
                                                         perReportCounter++;
@@ -677,10 +675,9 @@ namespace elriDor
                                                                     // NetAmountInTotal is overwritten on each row, so
                                                                     // after the loop it holds the last row's value.
                                                                     int indexOf = SOPaymentDetails[0].names.IndexOf(cus.columnValue);
-                                                                    // This branch only updates NetAmountInTotal when it
-                                                                    // already has a value, while the branch without
-                                                                    // visibility keys on the "total" expression instead.
-                                                                    if (indexOf > 0 && !string.IsNullOrEmpty(SOPaymentDetails[0].NetAmountInTotal))
+                                                                    // Like the branch without visibility, this keys on
+                                                                    // the "total" expression.
+                                                                    if (indexOf > 0 && cus.ExpressionString.ToLower() == "total")
                                                                     {
                                                                         SOPaymentDetails[0].NetAmountInTotal = SOPaymentDetails[0].pushedValues[indxName][indexOf];
                                                                     }
@@ -1127,9 +1124,11 @@ namespace elriDor
                     }
                     catch (Exception e)
                     {
-                        // Errors while filling rows are swallowed. The rows added so far still go
-                        // to the report.
+                        // A failure while filling rows returns "error" instead of a report with
+                        // the rows added so far.
                         string exp = e.Message;
+                        Log("generateRdlcReport", "ERROR", "Exception message : " + exp, DateTime.Now);
+                        return "error";
                     }
                 }
                 catch (Exception e)

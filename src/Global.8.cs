@@ -419,8 +419,7 @@ namespace elriDor
                 }
 
                 // A merchant's own grouping columns are added after the defaults. If no default
-                // grouping matched, groupingFields is still null here and Add throws into the
-                // outer catch.
+                // grouping matched, the list is created here.
                 if (dsoPaymentList[0].isExistsCusMerchant)
                 {
                     List<Customized> groupingFieldsList = dsoPaymentList[0].reportDetailsDynamic.Customized.FindAll(x => x.isGroupingField == 1);
@@ -445,6 +444,11 @@ namespace elriDor
                                 }
                                 _Grouping.parentchildOrder = c.Ordering;
                                 grouping.Add(_Grouping);
+                                if (dsoPaymentList[0].groupingFields == null)
+                                {
+                                    dsoPaymentList[0].groupingFields = new List<Grouping>();
+                                    dsoPaymentList[0].GroupingExists = true;
+                                }
                                 dsoPaymentList[0].groupingFields.Add(_Grouping);
                                 dsoPaymentList[0].groupingFields.Sort((x, y) => x.parentchildOrder.CompareTo(y.parentchildOrder));
                             }
@@ -876,9 +880,9 @@ namespace elriDor
         /// <returns></returns>
         public bool IsEndOfMonth(DateTime today) { 
 
-            // Only an exact day match counts, so a configured day of 31 is never reached in
-            // shorter months.
-            bool result =today.Day == getInstance("EOM").EOMDay;
+            // A configured day past the end of a shorter month, such as 31 in April, falls on
+            // its last day.
+            bool result =today.Day == Math.Min(getInstance("EOM").EOMDay, DateTime.DaysInMonth(today.Year, today.Month));
              return result;
             
         }

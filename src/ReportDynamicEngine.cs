@@ -98,8 +98,7 @@ namespace elriDor
                     Global.getInstance("").Log("InitAutoGenerateReport", "reportBuilder not null", "Tables Count:" + reportBuilder.DataSource.Tables.Count, DateTime.Now);
                     DataSet ds = reportBuilder.DataSource;
                     int Count = ds.Tables.Count;
-                    // When AutoGenerateReport is false, the array still has Count slots but they
-                    // stay null. It is still assigned to the body below.
+                    // When AutoGenerateReport is false, the caller's own body is kept.
                     ReportTable[] tables = new ReportTable[Count];
 
                     if (reportBuilder.AutoGenerateReport == true)
@@ -142,11 +141,11 @@ namespace elriDor
                                 ReportDataColumns = columns
                             };
                         }
+                        //Assign the tables to the ReportBuilder
+                        reportBuilder.Body = new ReportBody();
+                        reportBuilder.Body.ReportControlItems = new ReportItems();
+                        reportBuilder.Body.ReportControlItems.ReportTable = tables;
                     }
-                    //Assign the tables to the ReportBuilder
-                    reportBuilder.Body = new ReportBody();
-                    reportBuilder.Body.ReportControlItems = new ReportItems();
-                    reportBuilder.Body.ReportControlItems.ReportTable = tables;
 
                     
                 }
@@ -199,8 +198,8 @@ namespace elriDor
 
             for (int i = 0; i < firstTextBoxes.Count; i++)
             {
-                // TextBoxName and TextBoxValue are concatenated into the markup without escaping.
-                // A value containing < or & produces malformed report definition text.
+                // TextBoxName and TextBoxValue are escaped for the markup, so a value containing
+                // < or & stays text.
                 strFirstTextBoxes = strFirstTextBoxes + @"
                     <Textbox Name=""f_Textbox" + i + @""">
                      <CanGrow>true</CanGrow>
@@ -209,7 +208,7 @@ namespace elriDor
                           <Paragraph>
                              <TextRuns>
                                 <TextRun>
-                                   <Value>" + firstTextBoxes[i].TextBoxName + @":</Value>
+                                   <Value>" + System.Security.SecurityElement.Escape(firstTextBoxes[i].TextBoxName) + @":</Value>
                                    <Style>
                                       <FontWeight>Bold</FontWeight>
                                    </Style>
@@ -241,7 +240,7 @@ namespace elriDor
                           <Paragraph>
                              <TextRuns>
                                 <TextRun>
-                                   <Value>" + firstTextBoxes[i].TextBoxValue + @"</Value>
+                                   <Value>" + System.Security.SecurityElement.Escape(firstTextBoxes[i].TextBoxValue) + @"</Value>
                                    <Style />
                                 </TextRun>
                              </TextRuns>
@@ -250,7 +249,7 @@ namespace elriDor
                              </Style>
                           </Paragraph>
                        </Paragraphs>
-                       <rd:DefaultName>Textbox17</rd:DefaultName>@<Top>" + valueOfTop + @"in</Top>
+                       <rd:DefaultName>Textbox17</rd:DefaultName><Top>" + valueOfTop + @"in</Top>
                        <Left>1.89644in</Left>
                        <Height>0.25in</Height>
                        <Width>2.52475in</Width>
@@ -847,6 +846,7 @@ namespace elriDor
                                                                          <Size>0.74203in</Size>
                                                                          <CellContents>
                                                                     " + GenerateTextBoxHeader(groupings[i].groupingField, groupings[i].groupingField, "", false, null) + @"
+                                                                         </CellContents>
                                                                     </TablixHeader>";
                                     }
                                 }
@@ -949,14 +949,13 @@ namespace elriDor
                                     }
                                     else if(i < groupings.Count)
                                     {
-                                        // The intermediate group takes its name from groupings[i]
-                                        // but groups on groupings[0]'s field while sorting on
-                                        // groupings[i].
+                                        // The intermediate group takes its name, grouping and
+                                        // sorting from groupings[i].
                                         strHeader = strHeader + @"<TablixMembers>
                                                            <TablixMember>
                                                             <Group Name=""" + groupings[i].groupingFieldValue + @"""> 
                                                                  <GroupExpressions>
-                                                                    <GroupExpression>=Fields!" + groupings[0].groupingFieldValue + @".Value</GroupExpression>
+                                                                    <GroupExpression>=Fields!" + groupings[i].groupingFieldValue + @".Value</GroupExpression>
                                                                   </GroupExpressions>
                                                                 </Group>
                                                                 <SortExpressions>
@@ -968,6 +967,7 @@ namespace elriDor
                                                                          <Size>0.74203in</Size>
                                                                          <CellContents>
                                                                     " + GenerateTextBox("Groupingfield_", groupings[i].groupingFieldValue, "", true, null) + @"
+                                                                         </CellContents>
                                                                     </TablixHeader>";
                                     }
                                 }
@@ -1088,9 +1088,7 @@ namespace elriDor
                                     strTablixRowHierarchy = strTablixRowHierarchy + @"<Size>" + valueOfRowHeight.ToString() + @"in</Size>
                                                             <CellContents>
                                      ";
-                                    // Fields are read from the unfiltered groupingFields by
-                                    // position, while j counts over the filtered groupings.
-                                    strTablixRowHierarchy+= GenerateEmptyTextBox("TEXTBOX_", _SOPaymentDetails[0].groupingFields[j].groupingField, "", false, null) ;
+                                    strTablixRowHierarchy+= GenerateEmptyTextBox("TEXTBOX_", groupings[j].groupingField, "", false, null) ;
                                     strTablixRowHierarchy += "</CellContents>";
                                     strTablixRowHierarchy+= "</TablixHeader>";
                                     strTablixRowHierarchy+= "<TablixMembers>";
@@ -1107,12 +1105,10 @@ namespace elriDor
                                     {
                                         strTablixRowHierarchy+= "<TablixMember>";
                                         strTablixRowHierarchy+= "<TablixHeader>";
-                                        // This Size value has no unit, unlike the other header
-                                        // sizes.
-                                        strTablixRowHierarchy = strTablixRowHierarchy + @"<Size>" + valueOfRowHeight.ToString() + @"</Size>
+                                        strTablixRowHierarchy = strTablixRowHierarchy + @"<Size>" + valueOfRowHeight.ToString() + @"in</Size>
                                                             <CellContents>
                                      ";
-                                        strTablixRowHierarchy += GenerateTextBox("TEXTBOX_", _SOPaymentDetails[0].groupingFields[j].groupingField, "", false, null);
+                                        strTablixRowHierarchy += GenerateTextBox("TEXTBOX_", groupings[j].groupingField, "", false, null);
                                         strTablixRowHierarchy += "</CellContents>";
                                         strTablixRowHierarchy+= "</TablixHeader>";
                                         strTablixRowHierarchy+= "<TablixMembers>";

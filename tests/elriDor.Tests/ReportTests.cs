@@ -37,6 +37,46 @@ namespace elriDor.Tests
             Assert.Equal("18.20", rows.Single(r => r.Contains(second.ToString()))[rows[0].IndexOf("NetAmount")]);
         }
 
+        /// <summary>The XLS mailed for the merchant's standing order of the given transactions.</summary>
+        private static string MailedXls(int merchant, int firstTransaction)
+        {
+            var mail = Mail.Find("Merchant Standing Order Payment Report: Merchant " + merchant);
+            return Encoding.UTF8.GetString(mail.Attachment("SO" + merchant + firstTransaction + "_Report_Merchant " + merchant + ".xls"));
+        }
+
+        [Fact]
+        public void OptionalEndOfReportColumnsKeepTheRows()
+        {
+            // An optional default column shown at the end of the report gets no row column.
+            int id = Convert.ToInt32(Db.Scalar("insert into SOReport_Default (ColumnName, ValueField, ExpressionString, isCustomizedColumnName, isCustomizedColumnValue, HasVisibility, isDefault, isGroupingField, Ordering, isMandatory, EndOfReport) output inserted.id values ('Tips', 'Tips', NULL, 0, 0, 0, 1, 0, 9, 0, 1)"));
+            try
+            {
+                int merchant = Data.Merchant("EOBD", Data.AstroIban(Data.NewId()));
+                int first = Data.Transaction(merchant, 25m), second = Data.Transaction(merchant, 35m);
+
+                Assert.Equal("Sent", rt.sendSOReport(Data.ExecutedStandingOrder(merchant, "x", DateTime.Now, first, second), "MapToTrans", "ASTRO BANK", ""));
+                Assert.Contains(">" + second + "<", MailedXls(merchant, first));
+            }
+            finally
+            {
+                Db.Execute("delete from SOReport_Default where id = @p0", id);
+            }
+        }
+
+        [Fact]
+        public void ReportOfAMerchantWithItsOwnLayoutIsGroupedAndKeepsItsRows()
+        {
+            int merchant = Data.Merchant("EOBD", Data.AstroIban(Data.NewId()));
+            // Its own columns: a grouping column, a hidden mandatory column standing for a default
+            // one, a mandatory column after it and an optional column shown at the end of the report.
+            Db.Execute("insert into SOReport_Customized (MerchantID, ColumnName, ValueField, ExpressionString, Default_ColumnID, toDecrypt, HideFromReport, Ordering, isMandatory, EndOfReport, isGroupingField) values "
+                + "(@p0, 'Type', 'TranType', '', 0, 0, 0, 1, 1, 0, 1), (@p0, 'Details', 'ReasonForTransfer', '', 4, 0, 1, 2, 1, 0, 0), (@p0, 'Tips', 'Tips', '', 0, 0, 0, 3, 1, 0, 0), (@p0, 'Date', 'TrxDate', '', 0, 0, 0, 4, 0, 1, 0)", merchant);
+            int first = Data.Transaction(merchant, 25m), second = Data.Transaction(merchant, 35m);
+
+            Assert.Equal("Sent", rt.sendSOReport(Data.ExecutedStandingOrder(merchant, "x", DateTime.Now, first, second), "MapToTrans", "ASTRO BANK", ""));
+            Assert.Contains(">" + second + "<", MailedXls(merchant, first));
+        }
+
         [Fact]
         public void StandingOrderWithoutRowsIsNotReported()
         {
