@@ -507,8 +507,8 @@ namespace elriDor
                             int perReportCounter = 0;
 
                             // The row filling has to repeat the column selection exactly. Writing
-                            // to a column that was never created throws, and the outer catch then
-                            // drops that row and every row after it.
+                            // to a column that was never created throws, and the catch below then
+                            // returns "error".
                             if (!isReachedOutMax)
                             {
                                 foreach (var defaults in SOPaymentDetails[0].reportDetailsDynamic.DefaultsNoneCustomized)
