@@ -10,7 +10,8 @@ namespace elriDor
     /// AES (CBC, PKCS7) over Base64 text. The AES key is the SHA-256 of the caller's key text and
     /// the IV is fixed, so the same text and key always give the same cipher text: WALLETS.number
     /// is looked up by the encrypted IBAN. An empty key stands for DefaultKey, the appSetting
-    /// accountAESKey that the other call sites pass for the same values. Empty text gives empty text.
+    /// accountAESKey, the key of the platform account, the wallet numbers and the SMS password, which
+    /// every call site for those values passes as "". Empty text gives empty text.
     /// </summary>
     public class AESEncDecryption
     {

@@ -113,7 +113,6 @@ namespace elriDor
         public int totalWidth;
         public bool sendEmailToMerchant;
         public string encryptionAppPath;
-        public string accountAESKey;
         public string JSONContent;
         public string URLEncodedContent;
 
@@ -161,7 +160,6 @@ namespace elriDor
             JSONContent = Convert.ToString(ConfigurationManager.AppSettings["JSONContent"]);
             URLEncodedContent = Convert.ToString(ConfigurationManager.AppSettings["URLEncodedContent"]);
             encryptionAppPath = Convert.ToString(ConfigurationManager.AppSettings["encryptionAppPath"]);
-            accountAESKey = Convert.ToString(ConfigurationManager.AppSettings["accountAESKey"]);
 
         }
 

@@ -398,7 +398,7 @@ namespace elriDor
 
                                                                             // The platform's own account number is stored
                                                                             // encrypted and is decrypted before comparison.
-                                                                            string decIXRIRIOAccountNumber = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, Global.getInstance("EOW").accountAESKey);
+                                                                            string decIXRIRIOAccountNumber = encDec.AesDecryptString(Global.getInstance("EOW").IXRIRIOAccountNo, "");
 
                                                                             // Only the last 10 characters of each account are
                                                                             // compared. A payout whose beneficiary is the

@@ -679,7 +679,7 @@ namespace elriDor
                                                                                                     encDec.AesEncryptString(
                                                                                                         groupedRecords[i]
                                                                                                             .BeneficiaryAccount,
-                                                                                                        Global.getInstance("true").accountAESKey));
+                                                                                                        ""));
                                                                                         // A wallet with MaxBalanceAmount 0 is treated the
                                                                                         // same as no wallet found.
                                                                                         if (walletDetails != null &&
@@ -918,7 +918,7 @@ namespace elriDor
                                                                                             encDec.AesDecryptString(
                                                                                                 Global.getInstance("true")
                                                                                                     .IXRIRIOAccountNo,
-                                                                                                Global.getInstance("true").accountAESKey);
+                                                                                                "");
                                                                                         // The last 10 characters of the service's own
                                                                                         // account are compared with the beneficiary's. A
                                                                                         // match means the payout would go back to the

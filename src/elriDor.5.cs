@@ -488,7 +488,7 @@ namespace elriDor
                                                                                     // The two accounts are compared only by their last
                                                                                     // 10 characters. An account shorter than 10
                                                                                     // characters makes Substring throw.
-                                                                                    string decCorpAccount = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, Global.getInstance("Scheduled").accountAESKey);
+                                                                                    string decCorpAccount = encDec.AesDecryptString(Global.getInstance("Scheduled").IXRIRIOAccountNo, "");
                                                                                     if (!decCorpAccount.Substring(decCorpAccount.Length - 10).Equals(groupedRecords[i].BeneficiaryAccount.Substring(groupedRecords[i].BeneficiaryAccount.Length - 10)))
                                                                                     {
                                                                                         // The bank is called only when the beneficiary is

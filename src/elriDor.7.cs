@@ -138,7 +138,7 @@ namespace elriDor
                 return;
             }
             int CPENDING = 0, CEXECUTED = 0, CAPIError = 0, CAPIError2 = 0, CSubmitProcessError = 0, CDBError = 0;
-            string decCorpAccount = encDec.AesDecryptString(rt.IXRIRIOAccountNo, rt.accountAESKey);
+            string decCorpAccount = encDec.AesDecryptString(rt.IXRIRIOAccountNo, "");
             foreach (SOPaymentRecord record in records)
             {
                 string tranSimID = record.TransactionUniqueNumber;
