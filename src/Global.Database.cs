@@ -253,8 +253,8 @@ namespace elriDor
                         SO.SenderName = dr["SenderName"] == System.DBNull.Value ? null : dr["SenderName"].ToString();
                         SO.isWalletSO = dr["isWalletSO"] == System.DBNull.Value ? false : Boolean.Parse(dr["isWalletSO"].ToString());
 
-                        String m = aes.AesDecryptString(IXRIRIOAccountNo, "");
-                        SO.DebitAccountNumber = m.Substring(m.Length - 10);
+                        String decIXRIRIOAccountNumber = aes.AesDecryptString(IXRIRIOAccountNo, "");
+                        SO.DebitAccountNumber = decIXRIRIOAccountNumber.Substring(decIXRIRIOAccountNumber.Length - 10);
                         SO.ExecutionDateOfPayment = DateTime.Now.ToString("yyyy-MM-dd");
                         SO.PurposeOfPaymentCode = "000";
                         SO.TransactionUniqueNumber = dr["TranSimID"] == System.DBNull.Value ? "" : dr["TranSimID"].ToString();

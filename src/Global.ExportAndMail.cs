@@ -821,8 +821,7 @@ namespace elriDor
             catch (Exception ex)
             {
                 // Any failure is logged and yields null.
-                string exception = ex.Message;
-                Log("GetDataFromCache", "ERROR", "Exception message : " + exception, DateTime.Now);
+                Log("GetDataFromCache", "ERROR", "Exception message : " + ex.Message, DateTime.Now);
                 return null;
             }
         }

@@ -48,9 +48,8 @@ namespace elriDor
                         // logs only the row count and needs at least one entry.
                         Log("generateRdlcReport", "START", "Payments : " + serializeToJSON(SOPaymentDetails), DateTime.Now);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string exp = e.Message;
                         Log("generateRdlcReport", "ERROR", "Couldnt Parse, Payments : " + SOPaymentDetails[0].pushedValues.Count(), DateTime.Now);
                     }
                     rvReportViewerXLS = new ReportViewer();
@@ -752,7 +751,7 @@ namespace elriDor
                                                             // The transaction type is read from the "type"
                                                             // column and upper-cased to pick the payment reason
                                                             // text.
-                                                            string txnType1 = SOPaymentDetails[0].pushedValues[indxName][indexS].ToUpper().ToString();
+                                                            string txnType = SOPaymentDetails[0].pushedValues[indxName][indexS].ToUpper();
 
                                                             if (cus.AD_Key.ToLower() == "paymentreason")
                                                             {
@@ -760,7 +759,7 @@ namespace elriDor
                                                                 // type. Utility, POS and remote payments prefix the
                                                                 // value parsed from the JSON; unknown types give an
                                                                 // empty string.
-                                                                string paymentReasonText = txnType1.Equals("GULTOMERCHANT") ? "Tuition fee payment (Bank Trsf)" : txnType1.Equals("PHONETOMERCHANTREQUEST") ? "Tuition fee payment(non ixriRio User who enrolled)" : txnType1.Equals("WALLETTOMERCHANTREQUEST") ? "Tuition fee payment(ixriRio User)" : txnType1.Equals("WALLETTOUTILITIES") ? additionalInformation + " Payment (Utilities and Services)" : txnType1.Equals("WALLETTOMERCHANTPUSH") ? additionalInformation + "POS Payment" : txnType1.Equals("WALLETTOMERCHANTPULL") ? additionalInformation + " Remote Payment" : "";
+                                                                string paymentReasonText = txnType.Equals("GULTOMERCHANT") ? "Tuition fee payment (Bank Trsf)" : txnType.Equals("PHONETOMERCHANTREQUEST") ? "Tuition fee payment(non ixriRio User who enrolled)" : txnType.Equals("WALLETTOMERCHANTREQUEST") ? "Tuition fee payment(ixriRio User)" : txnType.Equals("WALLETTOUTILITIES") ? additionalInformation + " Payment (Utilities and Services)" : txnType.Equals("WALLETTOMERCHANTPUSH") ? additionalInformation + "POS Payment" : txnType.Equals("WALLETTOMERCHANTPULL") ? additionalInformation + " Remote Payment" : "";
                                                                 dataRow[cus.AD_Key] = paymentReasonText;
                                                             }
                                                             else if (cus.columnName.Trim().ToLower().Equals("branch") && additionalInformation != null)
@@ -836,12 +835,11 @@ namespace elriDor
 
 
                                                         }
-                                                        catch (Exception excep)
+                                                        catch (Exception)
                                                         {
                                                             // Any parse or lookup failure for this field writes
                                                             // the default value, so one bad JSON value does not
                                                             // lose the row.
-                                                            string exp = excep.Message;
                                                             if (cus.isAD_DefaultValueStatic)
                                                             {
                                                                 dataRow[cus.AD_Key] = cus.AD_DefaultValue;
@@ -947,12 +945,12 @@ namespace elriDor
                                                             {
                                                                 r.ColumnValue = customized.columnValue;
                                                                 SOPaymentDetails[0].NetAmountInTotal = SOPaymentDetails[0].pushedValues[indxName][indexOf];
-                                                                int indexOf2 = SOPaymentDetails[0].names.IndexOf(r.ColumnValue);
-                                                                if (indexOf2 < 0)
+                                                                int columnIndex = SOPaymentDetails[0].names.IndexOf(r.ColumnValue);
+                                                                if (columnIndex < 0)
                                                                 {
-                                                                    indexOf2 = SOPaymentDetails[0].names.IndexOf(r.ColumnValue.ToLower());
+                                                                    columnIndex = SOPaymentDetails[0].names.IndexOf(r.ColumnValue.ToLower());
                                                                 }
-                                                                dataRow[r.ColumnValue] = SOPaymentDetails[0].pushedValues[indxName][indexOf2];
+                                                                dataRow[r.ColumnValue] = SOPaymentDetails[0].pushedValues[indxName][columnIndex];
                                                             }
                                                         }
                                                         else
@@ -976,12 +974,12 @@ namespace elriDor
                                                         {
                                                             r.ColumnValue = customized.columnValue;
                                                             SOPaymentDetails[0].NetAmountInTotal = SOPaymentDetails[0].pushedValues[indxName][indexOf];
-                                                            int indexOf2 = SOPaymentDetails[0].names.IndexOf(r.ColumnValue);
-                                                            if (indexOf2 < 0)
+                                                            int columnIndex = SOPaymentDetails[0].names.IndexOf(r.ColumnValue);
+                                                            if (columnIndex < 0)
                                                             {
-                                                                indexOf2 = SOPaymentDetails[0].names.IndexOf(r.ColumnValue.ToLower());
+                                                                columnIndex = SOPaymentDetails[0].names.IndexOf(r.ColumnValue.ToLower());
                                                             }
-                                                            dataRow[r.ColumnValue] = SOPaymentDetails[0].pushedValues[indxName][indexOf2];
+                                                            dataRow[r.ColumnValue] = SOPaymentDetails[0].pushedValues[indxName][columnIndex];
                                                         }
                                                     }
                                                     else
@@ -1065,9 +1063,8 @@ namespace elriDor
                                                         }
 
                                                     }
-                                                    catch (Exception exception)
+                                                    catch (Exception)
                                                     {
-                                                        string exp = exception.Message;
                                                         if (cust.isAD_DefaultValueStatic)
                                                         {
                                                             dataRow[r.AD_Key] = cust.AD_DefaultValue;
@@ -1126,14 +1123,12 @@ namespace elriDor
                     {
                         // A failure while filling rows returns "error" instead of a report with
                         // the rows added so far.
-                        string exp = e.Message;
-                        Log("generateRdlcReport", "ERROR", "Exception message : " + exp, DateTime.Now);
+                        Log("generateRdlcReport", "ERROR", "Exception message : " + e.Message, DateTime.Now);
                         return "error";
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    string exp = e.Message;
                 }
 
                 // isMaxReachedForNReports is never set to true here, so rendering always runs.
@@ -1166,35 +1161,34 @@ namespace elriDor
                         }
                         // The same data source is shared by every viewer, so all exports show
                         // identical rows.
-                        ReportDataSource reportDataSource = new ReportDataSource(dt.TableName.ToString(), dsDynamicsSO.Tables[0]);
+                        ReportDataSource reportDataSource = new ReportDataSource(dt.TableName, dsDynamicsSO.Tables[0]);
                         rvReportViewerXLS.LocalReport.DataSources.Add(reportDataSource);
                         rvReportViewerPDF.LocalReport.DataSources.Add(reportDataSource);
-                        string solutionReportString = null;
-                        string regularReportXlsString = null;
-                        string regularReportPdfString = null;
-                        string solutionReportStringCCSTalvirio = null;
+                        string pdfReportString = null;
+                        string xlsReportString = null;
+                        string pdfReportStringCSCTalvirio = null;
+                        string xlsReportStringCSCTalvirio = null;
                         // The special merchant gets four definitions: a grouped PDF and an
-                        // ungrouped XLS for lap 1, then the same pair for lap 2. Note that the
-                        // names are crossed; solutionReportStringCCSTalvirio holds the lap-2 XLS.
+                        // ungrouped XLS for lap 1, then the same pair for lap 2.
                         if (MerchantID == Convert.ToInt32(CSCMerchantID))
                         {
                             //pdf generation
                             SOPaymentDetails[0].reportLap = 1;
                             SOPaymentDetails[0].PDFReport = true;
                             SOPaymentDetails[0].GroupingExists = true;
-                            solutionReportString = reportEngine.GenerateReport(ref reporter);
+                            pdfReportString = reportEngine.GenerateReport(ref reporter);
                             //xls
                             SOPaymentDetails[0].PDFReport = false;
                             SOPaymentDetails[0].GroupingExists = false;
-                            regularReportXlsString = reportEngine.GenerateReport(ref reporter);
+                            xlsReportString = reportEngine.GenerateReport(ref reporter);
                             SOPaymentDetails[0].reportLap = 2;
                             SOPaymentDetails[0].PDFReport = true;
                             SOPaymentDetails[0].GroupingExists = true;
-                            regularReportPdfString = reportEngine.GenerateReport(ref reporter);
+                            pdfReportStringCSCTalvirio = reportEngine.GenerateReport(ref reporter);
                             //xls
                             SOPaymentDetails[0].PDFReport = false;
                             SOPaymentDetails[0].GroupingExists = false;
-                            solutionReportStringCCSTalvirio = reportEngine.GenerateReport(ref reporter);
+                            xlsReportStringCSCTalvirio = reportEngine.GenerateReport(ref reporter);
                         }
                         else
                         {
@@ -1202,13 +1196,13 @@ namespace elriDor
                             SOPaymentDetails[0].reportLap = 0;
                             SOPaymentDetails[0].PDFReport = true;
                             SOPaymentDetails[0].GroupingExists = true;
-                            solutionReportString = reportEngine.GenerateReport(ref reporter);
+                            pdfReportString = reportEngine.GenerateReport(ref reporter);
                             SOPaymentDetails[0].GroupingExists = false;
                             SOPaymentDetails[0].PDFReport = false;
-                            regularReportXlsString = reportEngine.GenerateReport(ref reporter);
+                            xlsReportString = reportEngine.GenerateReport(ref reporter);
                         }
-                        rvReportViewerXLS.LocalReport.LoadReportDefinition(new StringReader(regularReportXlsString));
-                        rvReportViewerPDF.LocalReport.LoadReportDefinition(new StringReader(solutionReportString));
+                        rvReportViewerXLS.LocalReport.LoadReportDefinition(new StringReader(xlsReportString));
+                        rvReportViewerPDF.LocalReport.LoadReportDefinition(new StringReader(pdfReportString));
                         rvReportViewerXLS.LocalReport.EnableExternalImages = true;
                         rvReportViewerPDF.LocalReport.EnableExternalImages = true;
                         try
@@ -1229,8 +1223,8 @@ namespace elriDor
                             if (MerchantID == Convert.ToInt32(CSCMerchantID))
                             {
 
-                                rvReportViewerXLSCSCTalvirio.LocalReport.LoadReportDefinition(new StringReader(solutionReportStringCCSTalvirio));
-                                rvReportViewerPDFCSCTalvirio.LocalReport.LoadReportDefinition(new StringReader(regularReportPdfString));
+                                rvReportViewerXLSCSCTalvirio.LocalReport.LoadReportDefinition(new StringReader(xlsReportStringCSCTalvirio));
+                                rvReportViewerPDFCSCTalvirio.LocalReport.LoadReportDefinition(new StringReader(pdfReportStringCSCTalvirio));
                                 rvReportViewerXLSCSCTalvirio.LocalReport.DataSources.Clear();
                                 rvReportViewerPDFCSCTalvirio.LocalReport.DataSources.Clear();
                                 rvReportViewerXLSCSCTalvirio.LocalReport.EnableExternalImages = true;
@@ -1250,23 +1244,20 @@ namespace elriDor
                             // rendering fails, and that empty string is what gets returned.
                             reportPath = Export(reportNameAndReports, reportNameAndExt);
                         }
-                        catch (Exception e) { string exp = e.Message; }
+                        catch (Exception) { }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        string exp = e.Message;
                     }
                     
                     Log("generateRdlcReport", "END", "Reports generated on " + reportPath, DateTime.Now);
 
                 }
-                string returnValue = reportPath;
-                return returnValue;
+                return reportPath;
             }
             catch (Exception e)
             {
-                string exp = e.Message;
-                Log("generateRdlcReport", "ERROR", "Exception message : " + exp, DateTime.Now);
+                Log("generateRdlcReport", "ERROR", "Exception message : " + e.Message, DateTime.Now);
                 // Only failures outside the inner handlers return "error".
                 return "error";
             }

@@ -118,7 +118,7 @@ namespace elriDor
                         }
 
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // An unparseable reply takes the same path as a reply without a PaymentId:
                         // flag the row, and send an SMS if flagging fails.
@@ -366,7 +366,6 @@ namespace elriDor
             AESEncDecryption encObj = new AESEncDecryption();
             try
             {
-                string pwdS = "";
                 Log("getUserWalletByUserID", "START", "Parameters : userID : " + userID + ", iban : " + iban, DateTime.Now);
                 con = new SqlConnection(conString);
                 cmd = new SqlCommand();

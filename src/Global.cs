@@ -690,45 +690,45 @@ namespace elriDor
         /// and "EOW", "Scheduled", "EOM" and "EOD" to their own instances. Matching is
         /// case-sensitive, and any other value returns null.
         /// </summary>
-        public static Global getInstance(string isEOBD = "")
+        public static Global getInstance(string mode = "")
         {
-            if (isEOBD == "true")
+            if (mode == "true")
             {
                 if (EOBDSelfInstance == null)
                     EOBDSelfInstance = new Global();
                 return EOBDSelfInstance;
             }
-            else if (isEOBD == "false")
+            else if (mode == "false")
             {
                 if (RTSelfInstance == null)
                     RTSelfInstance = new Global();
                 return RTSelfInstance;
             }
-            else if (isEOBD == "")
+            else if (mode == "")
             {
                 if (RecSelfInstance == null)
                     RecSelfInstance = new Global();
                 return RecSelfInstance;
             }
-            else if (isEOBD == "EOW")
+            else if (mode == "EOW")
             {
                 if (EOWSelfInstance == null)
                     EOWSelfInstance = new Global();
                 return EOWSelfInstance;
             }
-            else if (isEOBD == "Scheduled")
+            else if (mode == "Scheduled")
             {
                 if (ScheduledSelfInstance == null)
                     ScheduledSelfInstance = new Global();
                 return ScheduledSelfInstance;
             }
-            else if (isEOBD == "EOM")
+            else if (mode == "EOM")
             {
                 if (EOMSelfInstance == null)
                     EOMSelfInstance = new Global();
                 return EOMSelfInstance;
             }
-            else if (isEOBD == "EOD")
+            else if (mode == "EOD")
             {
                 if (EODSelfInstance == null)
                     EODSelfInstance = new Global();

@@ -1235,7 +1235,7 @@ namespace elriDor
         /// </summary>
         private static string GenerateTableRow(ReportBuilder reportBuilder, ReportTable table)
         {
-            Boolean flag;
+            Boolean skipColumn;
             ReportTextBoxControl currentColumn;
             ReportScale posCurrentSize;
             ReportDimensions posCurrentPadding;
@@ -1244,7 +1244,7 @@ namespace elriDor
             try
             {
                 Global.getInstance("").Log("GenerateTableRow", "START", "Params: ReportBuilder & Table", DateTime.Now);
-                flag = false;
+                skipColumn = false;
                 ReportColumns[] columns = table.ReportDataColumns;
 
                 currentColumn = new ReportTextBoxControl();
@@ -1262,7 +1262,7 @@ namespace elriDor
                     <TablixCells>";
                 for (int column = 0; column < columns.Length; column++)
                 {
-                    flag = false;
+                    skipColumn = false;
                     currentColumn = columns[column].ColumnCell;
                     posCurrentPadding = currentColumn.Padding;
                     if (_SOPaymentDetails[0].PDFReport == true)
@@ -1274,7 +1274,7 @@ namespace elriDor
                         {
                             if (columns[column].HeaderText == item.groupingFieldValue.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1282,7 +1282,7 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
@@ -1295,15 +1295,15 @@ namespace elriDor
                         Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                         if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                         {
-                            flag = true;
+                            skipColumn = true;
                         }
                         else
                         {
-                            flag = false;
+                            skipColumn = false;
                         }
                     }
 
-                    if (flag !=true)
+                    if (skipColumn !=true)
                     {
                         // The check is a substring test on the net-amount expression text. A
                         // column named "Amount" also matches an expression that mentions
@@ -1353,7 +1353,7 @@ namespace elriDor
         /// </summary>
         private static string GenerateTableRowTotal(ReportBuilder reportBuilder, ReportTable table, List<Grouping> groupings,int skip)
         {
-            Boolean flag;
+            Boolean skipColumn;
             List<string> finalGroupings;
             ReportTextBoxControl currentColumn;
             ReportScale posCurrentSize;
@@ -1361,7 +1361,7 @@ namespace elriDor
             try
             {
                 Global.getInstance("").Log("GenerateTableRowTotal", "START", "Params: same as table and reportBuilder", DateTime.Now);
-                flag = false;
+                skipColumn = false;
                 finalGroupings = new List<string>();
                 ReportColumns[] columns = table.ReportDataColumns;
 
@@ -1379,7 +1379,7 @@ namespace elriDor
                     <TablixCells>";
                 for (int column = 0; column < columns.Length; column++)
                 {
-                    flag = false;
+                    skipColumn = false;
                     currentColumn = columns[column].ColumnCell;
                     posCurrentPadding = currentColumn.Padding;
 
@@ -1390,7 +1390,7 @@ namespace elriDor
                         {
                             if (columns[column].HeaderText == item.groupingFieldValue.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1398,7 +1398,7 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
@@ -1409,14 +1409,14 @@ namespace elriDor
                         Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                         if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                         {
-                            flag = true;
+                            skipColumn = true;
                         }
                         else
                         {
-                            flag = false;
+                            skipColumn = false;
                         }
                     }
-                    if (flag != true)
+                    if (skipColumn != true)
                     {
                         if (_SOPaymentDetails[0].expressions[0].expressionData.Contains(columns[column].HeaderText) || columns[column].HeaderText.ToLower().Equals("netamount"))
                         {
@@ -1517,14 +1517,14 @@ namespace elriDor
         /// </summary>
         private static string GenerateTableRowForFinalGroupingField(ReportBuilder reportBuilder, ReportTable table)
         {
-            Boolean flag;
+            Boolean skipColumn;
             List<string> finalGroupings;
             ReportTextBoxControl currentColumn;
             ReportScale posCurrentSize;
             ReportDimensions posCurrentPadding;
             try
             {
-                flag = false;
+                skipColumn = false;
                 finalGroupings = new List<string>();
                 ReportColumns[] columns = table.ReportDataColumns;
 
@@ -1542,7 +1542,7 @@ namespace elriDor
                     <TablixCells>";
                 for (int column = 0; column < columns.Length; column++)
                 {
-                    flag = false;
+                    skipColumn = false;
                     currentColumn = columns[column].ColumnCell;
                     posCurrentPadding = currentColumn.Padding;
                     {
@@ -1550,7 +1550,7 @@ namespace elriDor
                         {
                             if (columns[column].HeaderText == item.groupingFieldValue.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1558,13 +1558,13 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
                         }
                     }
-                    if (flag != true)
+                    if (skipColumn != true)
                     {
                         if(_SOPaymentDetails[0].expressions[0].expressionData.Contains(columns[column].HeaderText) || columns[column].HeaderText.Equals("NetAmount"))
                         {
@@ -1649,7 +1649,7 @@ namespace elriDor
         /// </summary>
         private static string GenerateTableRowTotalForBranch(ReportBuilder reportBuilder, ReportTable table)
         {
-            Boolean flag;
+            Boolean skipColumn;
             List<string> finalGroupings;
             int GetSpecificTotalCount;
             ReportTextBoxControl currentColumn;
@@ -1659,7 +1659,7 @@ namespace elriDor
             try
             {
                 Global.getInstance("").Log("GenerateTableRowTotalForBranch", "START", "Params: Table and ReportBuilder", DateTime.Now);
-                flag = false;
+                skipColumn = false;
                 finalGroupings = new List<string>();
                 GetSpecificTotalCount = 0;
                 ReportColumns[] columns = table.ReportDataColumns;
@@ -1682,13 +1682,13 @@ namespace elriDor
 
                     currentColumn = columns[column].ColumnCell;
                     posCurrentPadding = currentColumn.Padding;
-                    flag = false;
+                    skipColumn = false;
                     {
                         foreach (var item in _SOPaymentDetails[0].groupingFields)
                         {
                             if (columns[column].HeaderText == item.groupingFieldValue.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1696,13 +1696,13 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
                         }
                     }
-                    if (flag != true)
+                    if (skipColumn != true)
                     {
                         // The counter goes up for every kept column, expression columns included.
                         // The label therefore lands only if the first kept column is not an
@@ -1836,7 +1836,7 @@ namespace elriDor
         /// </summary>
         private static string GenerateTableHeaderRow(ReportBuilder reportBuilder, ReportTable table)
         {
-            Boolean flag;
+            Boolean skipColumn;
 
             ReportTextBoxControl currentColumn;
             ReportDimensions padding;
@@ -1844,7 +1844,7 @@ namespace elriDor
             try
             {
                 Global.getInstance("").Log("GenerateTableHeaderRow", "START", "Parmas : same For Table and reportBuilder ", DateTime.Now);
-                flag = false;
+                skipColumn = false;
                 ReportColumns[] columns = table.ReportDataColumns;
                 currentColumn = new ReportTextBoxControl();
                 padding = new ReportDimensions();
@@ -1860,7 +1860,7 @@ namespace elriDor
                 {
 
 
-                    flag = false;
+                    skipColumn = false;
                     if(_SOPaymentDetails[0].PDFReport ==true)
                     {
                         foreach (var item in _SOPaymentDetails[0].groupingFields)
@@ -1870,7 +1870,7 @@ namespace elriDor
                             // must agree for the cell counts to match.
                             if (_columnHeaderNames[column].HeaderColumns == item.groupingField.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1878,7 +1878,7 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
@@ -1888,10 +1888,10 @@ namespace elriDor
                     {
                         // Spreadsheet headers keep every caption, including first-text-box fields
                         // that the body rows drop.
-                        flag = false;
+                        skipColumn = false;
                     }
                     
-                    if (flag != true)
+                    if (skipColumn != true)
                     {
                         strTableRow = strTableRow + @"
                     <TablixCell> 
@@ -1922,7 +1922,7 @@ namespace elriDor
         private static string GetTableColumns(ReportBuilder reportBuilder, ReportTable table)
         {
             float columnWidth;
-            bool flag;
+            bool skipColumn;
             string strCoumnHeaders;
             int totalColumnsPerReport;
             ReportTextBoxControl currentColumn;
@@ -1931,7 +1931,7 @@ namespace elriDor
                 Global.getInstance("").Log("GetTableColumns", "START", "Same Params for table and reportBuilder", DateTime.Now);
 
                 columnWidth = 0;
-                flag = false;
+                skipColumn = false;
                  
                 ReportColumns[] columns = table.ReportDataColumns;
                 currentColumn = new ReportTextBoxControl();
@@ -1958,7 +1958,7 @@ namespace elriDor
                 for (int column = 0; column < _columnHeaderNames.Count; column++)
                 {
 
-                    flag = false;
+                    skipColumn = false;
                     currentColumn = columns[column].ColumnCell;
                     if (_SOPaymentDetails[0].PDFReport == true)
                     {
@@ -1966,7 +1966,7 @@ namespace elriDor
                         {
                             if (_columnHeaderNames[column].HeaderColumns == item.groupingField.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
                                 break;
                             }
                             else
@@ -1974,7 +1974,7 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
@@ -1985,14 +1985,14 @@ namespace elriDor
                         Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                         if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                         {
-                            flag = true;
+                            skipColumn = true;
                         }
                         else
                         {
-                            flag = false;
+                            skipColumn = false;
                         }
                     }
-                    if (flag != true)
+                    if (skipColumn != true)
                     {
                         if (_SOPaymentDetails[0].PDFReport == true)
                         {
@@ -2033,34 +2033,32 @@ namespace elriDor
         /// </summary>
         private static string GetTableColumnHeirarchy(ReportBuilder reportBuilder, ReportTable table)
         {
-            bool flag;
+            bool skipColumn;
 
-            int actualColumnCount;
               
             try
             {
                 Global.getInstance("").Log("GetTableColumnHeirarchy", "START", "Table, reportBuilder (same inputs) ", DateTime.Now);
-                flag = false;
+                skipColumn = false;
                 ReportColumns[] columns = table.ReportDataColumns;
 
 
                 if (columns == null)
                     return "";
-                actualColumnCount = 0;
                 string strColumnHeirarchy = "";
                 strColumnHeirarchy = @" 
             <TablixColumnHierarchy> 
                 <TablixMembers>";
                 for (int column = 0; column < columns.Length; column++)
                 {
-                    flag = false;
+                    skipColumn = false;
                     if (_SOPaymentDetails[0].PDFReport == true)
                     {
                         foreach (var item in _SOPaymentDetails[0].groupingFields)
                         {
                             if (columns[column].HeaderText == item.groupingFieldValue.Replace(" ", ""))
                             {
-                                flag = true;
+                                skipColumn = true;
 
                                 break;
                             }
@@ -2069,7 +2067,7 @@ namespace elriDor
                                 Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                                 if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                                 {
-                                    flag = true;
+                                    skipColumn = true;
                                     break;
                                 }
                             }
@@ -2080,14 +2078,14 @@ namespace elriDor
                         Grouping exists = _SOPaymentDetails[0].groupingFieldsFirstTxtBoxes.Find(v => v.groupingFieldValue.ToLower().Equals(columns[column].HeaderText.ToLower()));
                         if (exists != null && !string.IsNullOrEmpty(exists.groupingFieldValue))
                         {
-                            flag = true;
+                            skipColumn = true;
                         }
                         else
                         {
-                            flag = false;
+                            skipColumn = false;
                         }
                     }
-                    if (flag != true)
+                    if (skipColumn != true)
                     { 
                         try
                         {
@@ -2157,10 +2155,9 @@ namespace elriDor
                                 }
                             }
                         }
-                        catch (Exception eds)
+                        catch (Exception)
                         {
                             // An exception here is swallowed, so that column gets no member.
-                            string msg = eds.Message;
                         }
 
 

@@ -137,7 +137,7 @@ namespace elriDor
                 RTTimer.Interval = rt.defaultRTTimerDelay;
                 return;
             }
-            int CPENDING = 0, CEXECUTED = 0, CAPIError = 0, CAPIError2 = 0, CSubmitProcessError = 0, CDBError = 0;
+            int CPENDING = 0, CEXECUTED = 0, CAPIError = 0, CAPISubmitError = 0, CSubmitProcessError = 0, CDBError = 0;
             string decCorpAccount = encDec.AesDecryptString(rt.IXRIRIOAccountNo, "");
             foreach (SOPaymentRecord record in records)
             {
@@ -200,7 +200,7 @@ namespace elriDor
                         }
                         if (submitError)
                         {
-                            CAPIError2++;
+                            CAPISubmitError++;
                             exceptionMsg = exceptionMsg ?? "SUBMIT API ERROR: SO  generated and pushed to SO History. isReconciled to 5:  " + transactionsReconciled;
                         }
                         else
@@ -226,10 +226,10 @@ namespace elriDor
                     rt.Log("RTPROCESS", "ERROR", (notificationResult.ToLower().Trim().Equals("false") || notificationResult.ToLower().Equals("error") ? "For Loop -NOT NOTIFIED => " : "For Loop -NOTIFIED => ") + exceptionMsg, DateTime.Now);
                 }
             }
-            string results = "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPIError2 + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError;
+            string results = "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPISubmitError + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError;
             if (CEXECUTED == records.Count)
                 rt.SendNewMailReport(rt.emailsToAlert, "RT SO Executed", "RT SO executed", "", "", "");
-            else if (CEXECUTED > 0 || CAPIError2 > 0)
+            else if (CEXECUTED > 0 || CAPISubmitError > 0)
                 rt.SendNewMailReport(rt.emailsToAlert, "RT SO executed", results, "", "", "");
             else
                 rt.Log("RTPROCESS", "LOG ERRORS", "RT SO Results:" + Environment.NewLine + results, DateTime.Now);

@@ -206,7 +206,7 @@ namespace elriDor
                                                                             TransactionUniqueNumber = ((s.First()).MerchantID + DateTime.Now.ToString("HHmmssfff")),
 
                                                                             ReceiverPhone = (s.First()).ReceiverPhone,
-                                                                            Commission = s.Sum(p => decimal.Parse(p.Amount)) - Math.Round((s.Sum(p => decimal.Parse(p.Amount)) * ((decimal)(1.00) - (s.First()).PhiloDiscount / 100)), 2),
+                                                                            Commission = s.Sum(p => decimal.Parse(p.Amount)) - Math.Round((s.Sum(p => decimal.Parse(p.Amount)) * (1 - s.First().PhiloDiscount / 100)), 2),
                                                                             isPrepaid = (s.First()).isPrepaid,
                                                                             isWalletSO = (s.First()).isWalletSO,
                                                                             LastSOExecutionDate = (s.First()).LastSOExecutionDate,
@@ -358,7 +358,7 @@ namespace elriDor
                                                                 int CPENDING = 0;
                                                                 int CEXECUTED = 0;
                                                                 int CAPIError = 0;
-                                                                int CAPIError2 = 0;
+                                                                int CAPISubmitError = 0;
                                                                 int CSubmitProcessError = 0;
                                                                 int CDBError = 0;
                                                                 int CInvalidStatusError = 0;
@@ -604,7 +604,7 @@ namespace elriDor
                                                                                     }
                                                                                     else if (returnStatus.ToUpper().Equals("SUBMIT API ERROR"))
                                                                                     {
-                                                                                        CAPIError2++;
+                                                                                        CAPISubmitError++;
                                                                                         if (pushStatus.Trim().ToLower().Equals("true"))
                                                                                         {
                                                                                             isALLEXECUTED = false;
@@ -726,13 +726,13 @@ namespace elriDor
                                                                 {
                                                                     // The counters add up across all records of this
                                                                     // tick.
-                                                                    if (CEXECUTED > 0 || CAPIError2 > 0)
+                                                                    if (CEXECUTED > 0 || CAPISubmitError > 0)
                                                                     {
-                                                                        Global.getInstance("false").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPIError2 + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError + Environment.NewLine + "WalletSOIBANError: " + CWalletSOibanError + Environment.NewLine + "Exception(Invalid Return Status): " + CInvalidStatusError, "", "", "");
+                                                                        Global.getInstance("false").SendNewMailReport(Global.getInstance("Scheduled").emailsToAlert, "Scheduled SO executed", "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPISubmitError + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError + Environment.NewLine + "WalletSOIBANError: " + CWalletSOibanError + Environment.NewLine + "Exception(Invalid Return Status): " + CInvalidStatusError, "", "", "");
                                                                     }
                                                                     else
                                                                     {
-                                                                        Global.getInstance("Scheduled").Log("ScheduledProcess", "LOG ERRORS", "Scheduled SO Results:" + Environment.NewLine + "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPIError2 + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError + Environment.NewLine + "WalletSOIBANError: " + CWalletSOibanError + Environment.NewLine + "Exception(Invalid Return Status): " + CInvalidStatusError, System.DateTime.Now);
+                                                                        Global.getInstance("Scheduled").Log("ScheduledProcess", "LOG ERRORS", "Scheduled SO Results:" + Environment.NewLine + "Executed: " + CEXECUTED + Environment.NewLine + "Pending: " + CPENDING + Environment.NewLine + "APIError(Initiation): " + CAPIError + Environment.NewLine + "APIError(Submit): " + CAPISubmitError + Environment.NewLine + "SubmitProcessError: " + CSubmitProcessError + Environment.NewLine + "DBError(Couldnt push SO or update IsRec): " + CDBError + Environment.NewLine + "WalletSOIBANError: " + CWalletSOibanError + Environment.NewLine + "Exception(Invalid Return Status): " + CInvalidStatusError, System.DateTime.Now);
 
                                                                     }
                                                                 }
