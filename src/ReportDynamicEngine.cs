@@ -1206,8 +1206,7 @@ namespace elriDor
                 if (columns == null)
                     return "";
 
-                string strHeader = "";
-                strHeader = @" <SortExpressions>";
+                string strHeader = @" <SortExpressions>";
                 for (int i = 0; i < columns.Length; i++)
                 {
                     currentColumn = columns[i].ColumnCell;
@@ -1254,9 +1253,8 @@ namespace elriDor
                 if (columns == null)
                     return "";
 
-                string strTableRow = "";
 
-                strTableRow = @"
+                string strTableRow = @"
                 <TablixRow> 
                     <Height>0.23958in</Height> 
                     <TablixCells>";
@@ -1372,8 +1370,7 @@ namespace elriDor
                 if (columns == null)
                     return "";
                 int countForTotalCost = 0;
-                string strTableRow = "";
-                strTableRow = @"
+                string strTableRow = @"
                 <TablixRow> 
                     <Height>0.23958in</Height> 
                     <TablixCells>";
@@ -1535,8 +1532,7 @@ namespace elriDor
                     return "";
 
 
-                string strTableRow = "";
-                strTableRow = @"
+                string strTableRow = @"
                 <TablixRow> 
                     <Height>0.23958in</Height> 
                     <TablixCells>";
@@ -1671,8 +1667,7 @@ namespace elriDor
                     return "";
 
 
-                string strTableRow = "";
-                strTableRow = @"
+                string strTableRow = @"
                 <TablixRow> 
                     <Height>0.23958in</Height> 
                     <TablixCells>";
@@ -1851,8 +1846,7 @@ namespace elriDor
                 if (columns == null)
                     return "";
 
-                string strTableRow = "";
-                strTableRow = @"
+                string strTableRow = @"
               <TablixRow> 
                 <Height>0.23in</Height> 
                  <TablixCells>";
@@ -2045,8 +2039,7 @@ namespace elriDor
 
                 if (columns == null)
                     return "";
-                string strColumnHeirarchy = "";
-                strColumnHeirarchy = @" 
+                string strColumnHeirarchy = @" 
             <TablixColumnHierarchy> 
                 <TablixMembers>";
                 for (int column = 0; column < columns.Length; column++)
@@ -2728,8 +2721,7 @@ namespace elriDor
             try
             {
                 Global.getInstance("").Log("GetTextBox", "START", "Parmas: " + textBoxName, DateTime.Now);
-                string strText = "";
-                strText = @" <Textbox Name=""" + textBoxName + @"""> 
+                string strText = @" <Textbox Name=""" + textBoxName + @"""> 
           <CanGrow>true</CanGrow> 
           <KeepTogether>true</KeepTogether> 
           <Paragraphs> 

@@ -64,7 +64,7 @@ namespace elriDor
 
                         EOWTimer.Interval = Global.getInstance("EOW").srv_EOWMsTimeDelay;
 
-                        Global.getInstance("EOW").Log("EOWPROCESS", "OUT", "TODAY IS NOT A BUSINESS DAY - NEXT TICK = " + (EOWTimerTick + 1).ToString() + " IN " + EOWTimer.Interval + " ms", DateTime.Now);
+                        Global.getInstance("EOW").Log("EOWPROCESS", "OUT", "TODAY IS NOT A BUSINESS DAY - NEXT TICK = " + (EOWTimerTick + 1) + " IN " + EOWTimer.Interval + " ms", DateTime.Now);
                         EOWTimer.Enabled = true;
                     }
                     else
@@ -73,7 +73,7 @@ namespace elriDor
                         // built-in default delay.
                         EOWTimer.Interval = Global.getInstance("EOW").defaultEOWTimerDelay;
 
-                        Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Couldnt get so configuration-Didnt Run The Service " + " NEXT TICK = " + (EOWTimerTick+1).ToString() + " IN " + EOWTimer.Interval  + " ms", DateTime.Now);
+                        Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Couldnt get so configuration-Didnt Run The Service " + " NEXT TICK = " + (EOWTimerTick + 1) + " IN " + EOWTimer.Interval  + " ms", DateTime.Now);
                         EOWTimer.Enabled = true;
                     }
                 }
@@ -834,14 +834,14 @@ namespace elriDor
                             }
                         }
 
-                        Global.getInstance("EOW").Log("EOWPROCESS", "OUT", "isProcessON = " + isProcessON.ToString() + " NEXT TICK = " + (EOWTimerTick + 1).ToString() + " IN " + EOWTimer.Interval  + " ms", DateTime.Now);
+                        Global.getInstance("EOW").Log("EOWPROCESS", "OUT", "isProcessON = " + isProcessON.ToString() + " NEXT TICK = " + (EOWTimerTick + 1) + " IN " + EOWTimer.Interval  + " ms", DateTime.Now);
                         EOWTimer.Enabled = true;
                     }
                     else
                     {
                         EOWTimer.Interval = Global.getInstance("EOW").defaultEOWTimerDelay;
 
-                        Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Couldnt get so configuration-Didnt Run The Service " + " NEXT TICK = " + (EOWTimerTick + 1).ToString() + " IN " + EOWTimer.Interval + " ms", DateTime.Now);
+                        Global.getInstance("EOW").Log("EOWPROCESS", "ERROR", "Couldnt get so configuration-Didnt Run The Service " + " NEXT TICK = " + (EOWTimerTick + 1) + " IN " + EOWTimer.Interval + " ms", DateTime.Now);
                         EOWTimer.Enabled = true;
                     }
                 }

@@ -290,8 +290,7 @@ namespace elriDor
                                                                                         }
                                                                                         if (updateSubmitStatus.ToLower().Equals("true"))
                                                                                         {
-                                                                                            string rcniStatus = "";
-                                                                                            rcniStatus = Global.getInstance().reconcileStandingOrder(StandingOrders[i]);
+                                                                                            string rcniStatus = Global.getInstance().reconcileStandingOrder(StandingOrders[i]);
                                                                                             // Matched by suffix, so any status text ending in
                                                                                             // SUCCESS, in any case, counts as reconciled.
                                                                                             if (rcniStatus.ToUpper().Trim().EndsWith("SUCCESS")) // Successfully reconciled the payment
