@@ -141,25 +141,25 @@ namespace elriDor
 
             defaultRTTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultRTTimerDelay"]);
 
-            DeveloperEmail = Convert.ToString(ConfigurationManager.AppSettings["DeveloperEmail"]);
-            CSCEmail = Convert.ToString(ConfigurationManager.AppSettings["CSCEmail"]);
-            CSCMerchantID = Convert.ToString(ConfigurationManager.AppSettings["CSCMerchantID"]);
+            DeveloperEmail = ConfigurationManager.AppSettings["DeveloperEmail"];
+            CSCEmail = ConfigurationManager.AppSettings["CSCEmail"];
+            CSCMerchantID = ConfigurationManager.AppSettings["CSCMerchantID"];
             defaultEOBDTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultEOBDTimerDelay"]);
             defaultEOWTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultEOWTimerDelay"]);
             defaultRecTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultRecTimerDelay"]);
             defaultScheduledTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultScheduledTimerDelay"]);
             defaultEOMTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultEOMTimerDelay"]);
             defaultEODTimerDelay = Convert.ToDouble(ConfigurationManager.AppSettings["defaultEODTimerDelay"]);
-            EODMerchantIDs = Convert.ToString(ConfigurationManager.AppSettings["EODMerchantIDs"]);
-            srvName = Convert.ToString(ConfigurationManager.AppSettings["srvName"]);
+            EODMerchantIDs = ConfigurationManager.AppSettings["EODMerchantIDs"];
+            srvName = ConfigurationManager.AppSettings["srvName"];
             isTrace = Convert.ToBoolean(ConfigurationManager.AppSettings["isTrace"]);
             maxNumberOfColumns = Convert.ToInt32(ConfigurationManager.AppSettings["maxNumberOfColumns"]);
             totalWidth = Convert.ToInt32(ConfigurationManager.AppSettings["totalWidth"]);
             sendEmailToMerchant = Convert.ToBoolean(ConfigurationManager.AppSettings["sendEmailToMerchant"]);
             JSONserializer = new JavaScriptSerializer();
-            JSONContent = Convert.ToString(ConfigurationManager.AppSettings["JSONContent"]);
-            URLEncodedContent = Convert.ToString(ConfigurationManager.AppSettings["URLEncodedContent"]);
-            encryptionAppPath = Convert.ToString(ConfigurationManager.AppSettings["encryptionAppPath"]);
+            JSONContent = ConfigurationManager.AppSettings["JSONContent"];
+            URLEncodedContent = ConfigurationManager.AppSettings["URLEncodedContent"];
+            encryptionAppPath = ConfigurationManager.AppSettings["encryptionAppPath"];
 
         }
 

@@ -264,7 +264,7 @@ namespace elriDor
                        <PaddingBottom>2pt</PaddingBottom>
                        </Style>
                     </Textbox>
-                " + "";
+                ";
                 // The step is taken whenever the current top is still positive, so the value can
                 // go below zero once. Starting at 2.40366, the tenth step gives -0.09634; only the
                 // step after that resets it to 0.
@@ -298,7 +298,7 @@ namespace elriDor
                </Border>
                </Style>
             </Image>
-            " + "";
+            ";
 
             // The embedded logo and the title text box are added only for spreadsheet output. The
             // embedded image name must exist in the template's embedded image data, which is
